@@ -75,11 +75,6 @@ namespace ESealASN1Lib
     public class SES_Header
     {
         /// <summary>
-        /// 厂商的商标
-        /// </summary>
-        [Asn1Node(Asn1Type.IA5String)]
-        public string Vid { get; set; }
-        /// <summary>
         /// 标识为4个字节的文本值——ES
         /// </summary>
         [Asn1Node(Asn1Type.IA5String)]
@@ -89,6 +84,11 @@ namespace ESealASN1Lib
         /// </summary>
         [Asn1Node(Asn1Type.Integer)]
         public int version { get; set; } = 4;
+        /// <summary>
+        /// 厂商的商标
+        /// </summary>
+        [Asn1Node(Asn1Type.IA5String)]
+        public string Vid { get; set; }
     }
 
     /// <summary>
