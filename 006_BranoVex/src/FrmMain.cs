@@ -492,13 +492,15 @@ namespace BranoVex
             }
             // Document is only usable once a page has loaded, so a blank page is loaded first and
             // messages are pumped until it is ready. The Navigating handler lets about:blank
-            // through for exactly this reason.
+            // through for exactly this reason. Under Mono without a browser engine the control
+            // stays Uninitialized and never gets a document: the notes are skipped then.
             webConentShow.Navigate("about:blank");
-            while (webConentShow.ReadyState != WebBrowserReadyState.Complete)
+            bool noEngine = Type.GetType("Mono.Runtime") != null && webConentShow.ReadyState == WebBrowserReadyState.Uninitialized;
+            while (!noEngine && webConentShow.ReadyState != WebBrowserReadyState.Complete)
             {
                 Application.DoEvents();
             }
-            webConentShow.Document.Write(conent);
+            webConentShow.Document?.Write(conent);
             webConentShow.Refresh();
         }
         /// <summary>

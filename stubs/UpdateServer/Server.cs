@@ -22,6 +22,7 @@ namespace UpdateServer
     {
         readonly HttpListener listener = new HttpListener();
         readonly string releaseFolder;
+        byte[] lastPackage;
 
         public Server(int port, string releaseFolder)
         {
@@ -89,7 +90,7 @@ namespace UpdateServer
                 }
                 else if (path.StartsWith("/Bag/", StringComparison.OrdinalIgnoreCase))
                 {
-                    SendPackage(context, BuildPackage());
+                    SendPackage(context, lastPackage ?? BuildPackage());
                 }
                 else
                 {
@@ -124,7 +125,7 @@ namespace UpdateServer
                 result.Message = "应用[" + applicationName + "]不存在";
                 return result;
             }
-            byte[] package = BuildPackage();
+            byte[] package = lastPackage = BuildPackage();
             release.BagSize = package.Length;
             release.BagSignature = Sha256(package);
             release.BagUrl = "http://" + authority + "/Bag/" + release.BagSignature + ".gzip";
