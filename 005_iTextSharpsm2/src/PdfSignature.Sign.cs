@@ -16,6 +16,7 @@ using Org.BouncyCastle.X509;
 using UsbkeyFac.Base;
 using UsbkeyFac.Utils;
 using UsbkeyFac;
+using UsbkeyFac.Network;
 using Org.BouncyCastle.Security.Certificates;
 using Org.BouncyCastle.X509.Extension;
 using Org.BouncyCastle.Asn1;
