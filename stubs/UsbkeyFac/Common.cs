@@ -64,7 +64,8 @@ namespace UsbkeyFac
                 X509Crl crl;
                 try { crl = parser.ReadCrl(File.ReadAllBytes(file)); } catch { continue; }
                 if (crl == null || !crl.IssuerDN.Equivalent(cert.IssuerDN)) continue;
-                if (issuer != null) crl.Verify(issuer.GetPublicKey());
+                // a CRL that its issuer did not sign is not taken
+                try { if (issuer != null) crl.Verify(issuer.GetPublicKey()); } catch (Exception) { continue; }
                 var entry = crl.GetRevokedCertificate(cert.SerialNumber);
                 if (entry != null)
                 {
