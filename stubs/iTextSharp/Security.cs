@@ -224,11 +224,12 @@ namespace iTextSharp.text.pdf.security
         /// <summary>A GM electronic signature from its to-be-signed bytes and their signature.</summary>
         static byte[] GMSignature(SignStandard standard, byte[] toSign, IList<X509Certificate> chain, IExternalSignature es, byte[] signature, ITSAClient tsa)
         {
-            byte[] token = tsa == null ? null : TimeStamp(tsa, signature);
             if (standard == SignStandard.HN_BES)
             {
+                // GM/T 0031 keeps its time in the to-be-signed timeInfo
                 return new DerSequence(Asn1Object.FromByteArray(toSign), new DerBitString(signature)).GetDerEncoded();
             }
+            byte[] token = tsa == null ? null : TimeStamp(tsa, signature);
             return Asn1Converter.ToAsn1ESSignature(new SESSignatureDataEx
             {
                 toSign = toSign, cert = chain[0].GetEncoded(), signatureAlgID = SignatureAlgorithmOid(es), signature = signature, timeStamp = token

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using ESealASN1Lib;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using Security.Tests;
 using Xunit;
@@ -13,48 +11,15 @@ namespace Security.Tests.ESealASN1Lib
 {
     public class Asn1ConverterTests
     {
-        static readonly AsymmetricCipherKeyPair MakerKey = TestKeys.NewRsaKey();
-        static readonly X509Certificate MakerCert = TestKeys.NewCertificate(MakerKey, "Seal Maker");
+        static readonly GmSeals Maker = new GmSeals();
+        static readonly X509Certificate MakerCert = Maker.MakerCert;
         static readonly DateTime Created = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc);
 
-        static byte[] Sign(byte[] data)
-        {
-            var signer = SignerUtilities.GetSigner("SHA256WITHRSA");
-            signer.Init(true, MakerKey.Private);
-            signer.BlockUpdate(data, 0, data.Length);
-            return signer.GenerateSignature();
-        }
+        static byte[] Sign(byte[] data) => Maker.Sign(data);
 
-        static bool Verify(byte[] data, byte[] signature)
-        {
-            var signer = SignerUtilities.GetSigner("SHA256WITHRSA");
-            signer.Init(false, MakerCert.GetPublicKey());
-            signer.BlockUpdate(data, 0, data.Length);
-            return signer.VerifySignature(signature);
-        }
+        static bool Verify(byte[] data, byte[] signature) => Maker.Verify(data, signature);
 
-        static SESealData NewSeal()
-        {
-            var seal = new SESealData
-            {
-                eSealInfo = new SES_SealInfo
-                {
-                    header = new SES_Header { Vid = "TEST" },
-                    esID = "44010000000001",
-                    property = new SES_ESPropertyInfo
-                    {
-                        type = "1", name = "测试合同专用章", certListType = 1,
-                        certList = new List<object> { MakerCert.GetEncoded() },
-                        createDate = Created, validStart = Created, validEnd = Created.AddYears(3)
-                    },
-                    picture = new SES_ESPictrueInfo { type = "png", data = new byte[] { 0x89, 0x50, 0x4E, 0x47 }, width = 40, height = 40 }
-                },
-                cert = MakerCert.GetEncoded(),
-                signAlgID = "1.2.840.113549.1.1.11"
-            };
-            seal.signedValue = Sign(Asn1Converter.ToAsn1ESeal(seal, true));
-            return seal;
-        }
+        static SESealData NewSeal() => Maker.V4(MakerCert.GetEncoded(), Created, Created.AddYears(3));
 
         static SESSignatureData NewSignature(SESealData seal, string propertyInfo)
         {
@@ -62,7 +27,7 @@ namespace Security.Tests.ESealASN1Lib
             {
                 toSign = new TBS_Sign { eseal = seal, timeInfo = Created, dataHash = new byte[] { 1, 2, 3 }, propertyInfo = propertyInfo },
                 cert = MakerCert.GetEncoded(),
-                signatureAlgID = "1.2.840.113549.1.1.11"
+                signatureAlgID = GmSeals.Sha256WithRsa
             };
             data.signature = Sign(Asn1Converter.ToAsn1ESSignature(data, true));
             return data;
@@ -116,26 +81,7 @@ namespace Security.Tests.ESealASN1Lib
             Assert.Equal(read.toSignDataZWFW, Asn1Converter.ToAsn1ESSignature(data, true, false));
         }
 
-        static SESealData0031 NewSeal0031(int headerVersion)
-        {
-            var seal = new SESealData0031
-            {
-                eSealInfo = new SES_SealInfo0031
-                {
-                    header = new SES_Header { Vid = "OLD", version = headerVersion },
-                    esID = "0031-1",
-                    property = new SES_ESPropertyInfo0031
-                    {
-                        type = 4, name = "旧章", certList = new List<byte[]> { MakerCert.GetEncoded() },
-                        createDate = Created, validStart = Created, validEnd = Created.AddYears(1)
-                    },
-                    picture = new SES_ESPictrueInfo { type = "gif", data = new byte[] { 7 }, width = 30, height = 30 }
-                },
-                signInfo = new SES_SignInfo0031 { cert = MakerCert.GetEncoded(), signAlgorithm = "1.2.840.113549.1.1.11" }
-            };
-            seal.signInfo.signData = Sign(Asn1Converter.ToAsn1ESeal0031(seal, true));
-            return seal;
-        }
+        static SESealData0031 NewSeal0031(int headerVersion) => Maker.V0031(MakerCert.GetEncoded(), Created, Created.AddYears(1), headerVersion);
 
         static byte[] NewSignature0031(byte[] timeInfo)
         {
@@ -144,7 +90,7 @@ namespace Security.Tests.ESealASN1Lib
                 toSign = new TBS_Sign0031
                 {
                     eseal = NewSeal0031(3), timeInfo = timeInfo, dataHash = new byte[] { 9 }, propertyInfo = "plain",
-                    cert = MakerCert.GetEncoded(), signatureAlgorithm = "1.2.840.113549.1.1.11"
+                    cert = MakerCert.GetEncoded(), signatureAlgorithm = GmSeals.Sha256WithRsa
                 }
             };
             data.signature = Sign(Asn1Converter.ToAsn1ESSignature0031(data, true));
