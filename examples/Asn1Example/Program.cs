@@ -10,10 +10,11 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 
 // Builds a V4 electronic seal with a picture and a maker certificate, encodes it, decodes it,
-// and prints the dump and a few fields.
+// and prints the dump and a few fields. With a holder's certificate (DER or PEM) and an output file,
+// the seal lists that certificate and is written there in Base64, for PdfSignExample.
 class Program
 {
-    static void Main()
+    static void Main(string[] args)
     {
         var keyGen = new RsaKeyPairGenerator();
         keyGen.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
@@ -35,7 +36,8 @@ class Program
                 esID = "44010000000001",
                 property = new SES_ESPropertyInfo
                 {
-                    type = "4", name = "示例合同专用章", certListType = 1, certList = new List<object> { cert },
+                    type = "4", name = "示例合同专用章", certListType = 1,
+                    certList = new List<object> { args.Length > 1 ? new X509CertificateParser().ReadCertificate(System.IO.File.ReadAllBytes(args[0])).GetEncoded() : cert },
                     createDate = DateTime.UtcNow, validStart = DateTime.UtcNow, validEnd = DateTime.UtcNow.AddYears(2)
                 },
                 picture = new SES_ESPictrueInfo { type = "png", data = new byte[] { 0x89, 0x50, 0x4E, 0x47 }, width = 42, height = 42 }
@@ -60,5 +62,10 @@ class Program
         Console.WriteLine("type:     " + read.eSealInfo.property.GetTypeName());
         Console.WriteLine("valid to: " + read.eSealInfo.property.validEnd.ToString("yyyy-MM-dd"));
         Console.WriteLine("picture:  " + read.eSealInfo.picture.type + " " + read.eSealInfo.picture.width + "x" + read.eSealInfo.picture.height);
+        if (args.Length > 1)
+        {
+            System.IO.File.WriteAllText(args[1], Convert.ToBase64String(encoded));
+            Console.WriteLine("seal for the holder written to " + args[1]);
+        }
     }
 }

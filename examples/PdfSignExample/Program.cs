@@ -9,17 +9,18 @@ using UsbkeyFac.Base;
 
 // Opens a software key, signs a small PDF with a seal image at a position, verifies it, then
 // tampers one byte and verifies again. The key's issuer must be in TrustCerts beside the program.
+// With a GM seal file (Base64, from Asn1Example) the signature is a GM electronic signature.
 class Program
 {
     static void Main(string[] args)
     {
         if (args.Length < 2)
         {
-            Console.WriteLine("PdfSignExample <key.p12> <pin> [document.pdf]");
+            Console.WriteLine("PdfSignExample <key.p12> <pin> [document.pdf|-] [gm-seal.b64]");
             return;
         }
         var key = new CertificateBase(args[0], args[1]);
-        byte[] pdf = args.Length > 2 ? File.ReadAllBytes(args[2]) : Encoding.ASCII.GetBytes(
+        byte[] pdf = args.Length > 2 && args[2] != "-" ? File.ReadAllBytes(args[2]) : Encoding.ASCII.GetBytes(
             "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj\n" +
             "3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] >> endobj\ntrailer << /Root 1 0 R >>\n%%EOF\n");
         byte[] seal;
@@ -37,7 +38,8 @@ class Program
         var info = new PdfSignature.SignBaseData
         {
             UsbkeyType = "SOFT", Reason = "示例审批通过", Location = "示例", SignTime = DateTime.Now, Seal = seal,
-            SealSpecificationWidth = 40, SealSpecificationHeight = 40, SealPositions = new List<string> { "300,200,1" }
+            SealSpecificationWidth = 40, SealSpecificationHeight = 40, SealPositions = new List<string> { "300,200,1" },
+            ESealData = args.Length > 3 ? File.ReadAllText(args[3]).Trim() : null
         };
         byte[] signed = signer.SignPdfDocument(pdf, null, key, info);
         Console.WriteLine("signed by " + key.Company + ", " + signed.Length + " bytes");

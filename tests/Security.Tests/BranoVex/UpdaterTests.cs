@@ -99,14 +99,15 @@ namespace Security.Tests.BranoVex
                 var main = StartMain();
                 Form form = null;
                 Control apply = null;
-                for (int i = 0; i < 300 && (apply == null || !(bool)form.Invoke((Func<bool>)(() => apply.Visible))); i++)
+                // the download is done when the tips give way to the apply button
+                Func<bool> waiting = () => !form.Text.StartsWith("签章客户端更新 V") || !apply.Visible || Field<Control>(form, "labTips").Visible;
+                for (int i = 0; i < 300 && (apply == null || !form.IsHandleCreated || (bool)form.Invoke(waiting)); i++)
                 {
                     Thread.Sleep(100);
                     form = form ?? Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == "FrmMain");
                     if (form != null) apply = Field<Control>(form, "wimgBtnComplete");
                 }
-                Assert.True(apply != null && (bool)form.Invoke((Func<bool>)(() => apply.Visible)), "the apply button was not shown");
-                Assert.StartsWith("签章客户端更新 V", (string)form.Invoke((Func<string>)(() => form.Text)));
+                Assert.False((bool)form.Invoke(waiting), "the apply button was not shown");
                 Assert.Single(Directory.GetFiles(Path.Combine(UpdateEnvironment.BaseDir, "Update"), "UBG_*.gzip"));
                 Assert.False(File.Exists(Path.Combine(UpdateEnvironment.BaseDir, "NEWS.txt")));
 
