@@ -1,4 +1,4 @@
-using Sign.Document;
+using ProcessData = iTextSharp.sm2.PdfSignature.SignBaseData;
 using Sign.Common;
 using Sign.Data;
 using System;
@@ -140,7 +140,7 @@ namespace ObtaRa.DB
                     SealActivateId = pInfo.ESealSimpleData?.Id,
                     SealApproveDepartmenName = pInfo.ESealSimpleData?.MakerName + "--" + certificate.Device.SerialNumber,
                     SealApproveTime = (pInfo.ESealSimpleData?.MakeTime) ?? DateTime.Now,
-                    SealContent = signType == SealSignType.手写签署 ? "签名" : pInfo.ESealSimpleData?.Content,
+                    SealContent = signType == SealSignType.HandWrite ? "签名" : pInfo.ESealSimpleData?.Content,
                     SealContractTime = (pInfo.ESealSimpleData?.MakeTime) ?? DateTime.Now,
                     SealNotAfter = (pInfo.ESealSimpleData?.NotAfter) ?? DateTime.Now,
                     SealNotBefore = (pInfo.ESealSimpleData?.NotBefore) ?? DateTime.Now,
@@ -204,19 +204,19 @@ namespace ObtaRa.DB
 
                 switch (signType)
                 {
-                    case SealSignType.普通盖章:
+                    case SealSignType.Normal:
                         typeName = "普通盖章";
                         break;
-                    case SealSignType.批量盖章:
+                    case SealSignType.More:
                         typeName = "批量盖章";
                         break;
-                    case SealSignType.骑缝章:
+                    case SealSignType.Saddle:
                         typeName = "骑缝章";
                         break;
-                    case SealSignType.手写签署:
+                    case SealSignType.HandWrite:
                         typeName = "手写签名";
                         break;
-                    case SealSignType.连续签盖:
+                    case SealSignType.MoreExpand:
                         typeName = "连续签盖";
                         break;
                 }
