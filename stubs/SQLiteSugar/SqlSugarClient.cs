@@ -40,7 +40,7 @@ namespace SQLiteSugar
             using (var cmd = Command(sql, parameters))
             using (var reader = cmd.ExecuteReader())
             {
-                var table = new DataTable();
+                var table = new DataTable("Table");
                 table.Load(reader);
                 return table;
             }

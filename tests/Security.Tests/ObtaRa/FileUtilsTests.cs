@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Security.Tests.ObtaRa
 {
+    [Collection("report folder")]
     public class FileUtilsTests
     {
         [Fact]

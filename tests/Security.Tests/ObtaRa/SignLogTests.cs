@@ -20,12 +20,19 @@ namespace Security.Tests.ObtaRa
     {
         static readonly UsbkeyFac.Base.CertificateBase Key = SigningKeys.NewKey("Log Signer");
 
-        static SignLogTests()
+        static SignLogTests() => SeedDatabase();
+
+        /// <summary>
+        /// GetDbFile seeds the database from beside the program, which the test host is not: seed it
+        /// from beside the tests as the program's folder would.
+        /// </summary>
+        internal static void SeedDatabase()
         {
-            // GetDbFile seeds the database from beside the program, which the test host is not:
-            // seed it from beside the tests as the program's folder would.
-            string db = FileUtils.GetDbFile(SQLiteDbMgr.DBName);
-            if (!File.Exists(db)) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SQLiteDbMgr.DBName), db);
+            lock (Key)
+            {
+                string db = FileUtils.GetDbFile(SQLiteDbMgr.DBName);
+                if (!File.Exists(db)) File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SQLiteDbMgr.DBName), db);
+            }
         }
 
         static DataTable Table(ResultData result)
