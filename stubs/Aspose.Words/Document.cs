@@ -113,8 +113,6 @@ namespace Aspose.Words
             position = 0;
         }
 
-        public Document Document => document;
-
         public Paragraph CurrentParagraph => paragraph;
 
         /// <summary>Moves just after the start of the bookmark.</summary>

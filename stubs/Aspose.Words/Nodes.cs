@@ -27,15 +27,6 @@ namespace Aspose.Words
         public CompositeNode ParentNode { get; internal set; }
         internal abstract Node CloneNode(bool isCloneChildren);
         public Node Clone(bool isCloneChildren) => CloneNode(isCloneChildren);
-        public Document Document
-        {
-            get
-            {
-                Node n = this;
-                while (n.ParentNode != null) n = n.ParentNode;
-                return n as Document;
-            }
-        }
     }
 
     public class NodeCollection : IEnumerable<Node>
@@ -160,7 +151,6 @@ namespace Aspose.Words
         internal Range(CompositeNode node) { this.node = node; }
         public BookmarkCollection Bookmarks => new BookmarkCollection(node.Descendants().OfType<BookmarkStart>());
         public FormFieldCollection FormFields => new FormFieldCollection(node.Descendants().OfType<FormFieldStart>());
-        public string Text => string.Join("\n", node.Descendants().OfType<Paragraph>().Select(p => p.Text));
     }
 }
 

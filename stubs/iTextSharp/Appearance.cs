@@ -10,9 +10,7 @@ namespace iTextSharp.text.pdf
 {
     public class BaseFont
     {
-        BaseFont(string name) { PostscriptFontName = name; }
-        public string PostscriptFontName { get; }
-        public static BaseFont CreateFont(string name, string encoding, bool embedded) => new BaseFont(name);
+        public static BaseFont CreateFont(string name, string encoding, bool embedded) => new BaseFont();
 
         /// <summary>Width in points: a CJK character takes the full font size, any other half of it.</summary>
         public float GetWidthPoint(string text, float fontSize) => (text ?? "").Sum(c => c >= 0x2E80 ? 1f : 0.5f) * fontSize;

@@ -245,8 +245,6 @@ namespace iTextSharp.text.pdf
 
         public Dictionary<string, string> Info => new Dictionary<string, string>(State.Info);
 
-        public int NumberOfPages => Math.Max(1, Regex.Matches(Original, @"/Type\s*/Page(?![a-zA-Z])").Count);
-
         /// <summary>The MediaBox of the page's object, else the first in the file, else A4.</summary>
         public Rectangle GetPageSize(int index)
         {
