@@ -42,7 +42,9 @@ namespace AppUpdateLib
                 {
                     foreach (Process p in processes)
                     {
-                        try { p.Kill(); p.WaitForExit(5000); } catch { }
+                        // WaitForExit returns at once under Mono for a process this program did not start,
+                        // so the exit is polled for, up to 5 s.
+                        try { p.Kill(); for (int waited = 0; !p.HasExited && waited < 5000; waited += 100) System.Threading.Thread.Sleep(100); } catch { }
                     }
                     processes = processes.Where(p => { try { return !p.HasExited; } catch { return false; } }).ToArray();
                 }

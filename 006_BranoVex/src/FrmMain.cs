@@ -278,7 +278,7 @@ namespace BranoVex
             this.commandResult = null;
             if (this.config == null)
             {
-                Application.Exit();
+                this.Invoke(new MethodInvoker(Application.Exit));
                 return;
             }
 
@@ -294,7 +294,7 @@ namespace BranoVex
                 {
                     FileHelper.WriteErrorLog(new Exception(commandResult.Message), "检测版本");
                 }
-                Application.Exit();
+                this.Invoke(new MethodInvoker(Application.Exit));
                 return;
             }
             if (!commandResult.HaveNewVersion)
@@ -303,7 +303,7 @@ namespace BranoVex
                 {
                     ShowBox("您当前使用版本已是最新版本。", MessageBoxIcon.Information, MessageBoxButtons.OK);
                 }
-                Application.Exit();
+                this.Invoke(new MethodInvoker(Application.Exit));
                 return;
             }
 
@@ -345,7 +345,7 @@ namespace BranoVex
                     {
                         continue;
                     }
-                    Application.Exit();
+                    this.Invoke(new MethodInvoker(Application.Exit));
                     return;
                 }
                 ShowTips("正在下载更新数据，请稍候...");
@@ -375,7 +375,7 @@ namespace BranoVex
                 {
                     FileHelper.WriteErrorLog(ex, "OnCheckUpdate");
                 }
-                Application.Exit();
+                this.Invoke(new MethodInvoker(Application.Exit));
             }
         }
 
@@ -418,7 +418,7 @@ namespace BranoVex
             {
                 ShowBox("更新被异常中断，错误信息：" + e.Exception.Message, MessageBoxIcon.Stop, MessageBoxButtons.OK);
             }
-            Application.Exit();
+            this.Invoke(new MethodInvoker(Application.Exit));
         }
 
         private void DownLoader_DownedSize(string fileName, long downLength, long totalLength)

@@ -38,6 +38,7 @@ namespace Security.Tests.BranoVex
             using (var p = Process.Start(new ProcessStartInfo("mono", "BranoVex.exe " + args) { WorkingDirectory = run, UseShellExecute = false }))
             {
                 Assert.True(p.WaitForExit(60000), "the updater did not finish");
+                Assert.Equal(0, p.ExitCode);
             }
         }
 
@@ -47,11 +48,16 @@ namespace Security.Tests.BranoVex
         [Fact]
         public void SilentUpdateUnpacksRecordsReportsAndRestarts()
         {
-            using (var env = new UpdateEnvironment())
+            using (var env = new UpdateEnvironment(clashProcess: "ClashTool.exe"))
             {
                 string run = NewRunFolder(env);
+                // the clashing program and a copy of the main program run as a shell's children, not as this process's
+                var shell = Process.Start(new ProcessStartInfo("bash", "-c 'for p in ClashTool SealMain; do cp /bin/sleep $p.exe; ./$p.exe 60 & done; wait'")
+                    { WorkingDirectory = env.ReleaseFolder, UseShellExecute = false });
+                for (int i = 0; i < 50 && Process.GetProcessesByName("SealMain").Length == 0; i++) Thread.Sleep(100);
 
                 RunUpdater(run, "AUTOUPDATE");
+                Assert.True(shell.WaitForExit(5000), "the running programs were not closed");
 
                 Assert.Equal("release 2.0.0.0", File.ReadAllText(Path.Combine(run, "NEWS.txt")));
                 Assert.Equal(File.ReadAllBytes(Path.Combine(env.ReleaseFolder, "files", "plugins", "plugin.dat")), File.ReadAllBytes(Path.Combine(run, "plugins", "plugin.dat")));
@@ -68,7 +74,8 @@ namespace Security.Tests.BranoVex
             using (var env = new UpdateEnvironment("1.0.0.0"))
             {
                 string run = NewRunFolder(env);
-                RunUpdater(run, "AUTOUPDATE");
+                // the exit from the check thread fails natively only now and then, so it is run three times
+                for (int i = 0; i < 3; i++) RunUpdater(run, "AUTOUPDATE");
                 Assert.False(File.Exists(Path.Combine(run, "NEWS.txt")));
                 Assert.Equal("1.0.0.0", RunVersion(run));
 
