@@ -159,8 +159,12 @@ namespace iTextSharp.sm2 {
         /// <param name="pdfData">被判断的文档内存</param>
         /// <returns></returns>
         public bool IsDocumentEncrypted(Byte[] pdfData) {
-            using (PdfReader reader = new PdfReader(pdfData)) {
-                return reader.IsEncrypted() || reader.IsMetadataEncrypted();
+            try {
+                using (PdfReader reader = new PdfReader(pdfData)) {
+                    return reader.IsEncrypted() || reader.IsMetadataEncrypted();
+                }
+            } catch (iTextSharp.text.exceptions.BadPasswordException) {
+                return true;
             }
         }
 
@@ -170,8 +174,12 @@ namespace iTextSharp.sm2 {
         /// <param name="pdfFile">被判断的文档路径</param>
         /// <returns></returns>
         public bool IsDocumentEncrypted(string pdfFile) {
-            using (PdfReader reader = new PdfReader(pdfFile)) {
-                return reader.IsEncrypted() || reader.IsMetadataEncrypted();
+            try {
+                using (PdfReader reader = new PdfReader(pdfFile)) {
+                    return reader.IsEncrypted() || reader.IsMetadataEncrypted();
+                }
+            } catch (iTextSharp.text.exceptions.BadPasswordException) {
+                return true;
             }
         }
         #endregion
@@ -187,7 +195,7 @@ namespace iTextSharp.sm2 {
             using (PdfReader reader = new PdfReader(pdfData)) {
                 using (MemoryStream ms = new MemoryStream()) {
                     using (PdfStamper stamper = new PdfStamper(reader, ms)) {
-                        stamper.Writer.SetEncryption(false, null, password, PdfWriter.ALLOW_PRINTING);
+                        stamper.Writer.SetEncryption(Encoding.UTF8.GetBytes(password), Encoding.UTF8.GetBytes(password), PdfWriter.ALLOW_PRINTING, PdfWriter.ENCRYPTION_AES_128);
                     }
                     return ms.ToArray();
                 }
@@ -205,7 +213,7 @@ namespace iTextSharp.sm2 {
                 string outputFile = GetPdfTempFilePath();
                 using (FileStream fsout = new FileStream(outputFile, FileMode.Create, FileAccess.ReadWrite)) {
                     using (PdfStamper stamper = new PdfStamper(reader, fsout)) {
-                        stamper.Writer.SetEncryption(false, null, password, PdfWriter.ALLOW_PRINTING);
+                        stamper.Writer.SetEncryption(Encoding.UTF8.GetBytes(password), Encoding.UTF8.GetBytes(password), PdfWriter.ALLOW_PRINTING, PdfWriter.ENCRYPTION_AES_128);
                     }
                 }
                 return outputFile;

@@ -434,7 +434,7 @@ namespace iTextSharp.sm2
                     {
                         throw new ArgumentException("待验证信息中有不存在的签名名称[" + string.Join("、", vset.VerifyNames.Where(p => !signNames.Contains(p))) + "].");
                     }
-                    signNames = vset.VerifyNames;
+                    signNames = vset.VerifyNames.ToList();
                 }
 
                 // Extra per-page fields of one saddle signing are skipped here and copied from
@@ -780,19 +780,25 @@ namespace iTextSharp.sm2
                 throw new ArgumentNullException("pdfData");
             }
             // The bytes are written to a temp file so the path-based verifier can read them
-            // lazily. The file is deleted afterwards, but not when verification throws.
+            // lazily. The file is deleted afterwards, also when verification throws.
             string sourceFile = GetPdfTempFilePath();
             using (FileStream fs = new FileStream(sourceFile, FileMode.Create, FileAccess.ReadWrite))
             {
                 fs.Write(pdfData, 0, pdfData.Length);
             }
             List<VerifyBaseData> list;
-            list = VerifyPdfDocument(sourceFile, null, vset);
             try
             {
-                File.Delete(sourceFile);
+                list = VerifyPdfDocument(sourceFile, null, vset);
             }
-            catch { }
+            finally
+            {
+                try
+                {
+                    File.Delete(sourceFile);
+                }
+                catch { }
+            }
             return list;
         }
         #endregion

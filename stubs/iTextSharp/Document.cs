@@ -80,6 +80,8 @@ namespace iTextSharp.text.pdf
         public List<ImageRecord> Images { get; set; } = new List<ImageRecord>();
         /// <summary>SHA-256 (hex) of the owner password, when the revision encrypts the document.</summary>
         public string OwnerPasswordHash { get; set; }
+        /// <summary>SHA-256 (hex) of the user password, when one is needed to open the document.</summary>
+        public string UserPasswordHash { get; set; }
         public int Permissions { get; set; }
         public bool Flattened { get; set; }
     }
@@ -136,7 +138,7 @@ namespace iTextSharp.text.pdf
         public readonly Dictionary<string, RevisionBlock> FieldBlock = new Dictionary<string, RevisionBlock>();
         public Dictionary<string, string> Info = new Dictionary<string, string>();
         public List<ImageRecord> Images = new List<ImageRecord>();
-        public string OwnerPasswordHash;
+        public string OwnerPasswordHash, UserPasswordHash;
         public int Permissions;
         public bool Flattened;
 
@@ -146,7 +148,7 @@ namespace iTextSharp.text.pdf
             if (r.Full)
             {
                 Fields.Clear(); Contents.Clear(); FieldBlock.Clear(); Info.Clear(); Images.Clear();
-                OwnerPasswordHash = null; Permissions = 0; Flattened = false;
+                OwnerPasswordHash = UserPasswordHash = null; Permissions = 0; Flattened = false;
             }
             foreach (var f in r.Fields)
             {
@@ -158,7 +160,7 @@ namespace iTextSharp.text.pdf
             foreach (var name in r.Removed) Remove(name);
             foreach (var i in r.Info) Info[i.Key] = i.Value;
             Images.AddRange(r.Images);
-            if (r.OwnerPasswordHash != null) { OwnerPasswordHash = r.OwnerPasswordHash; Permissions = r.Permissions; }
+            if (r.OwnerPasswordHash != null) { OwnerPasswordHash = r.OwnerPasswordHash; UserPasswordHash = r.UserPasswordHash; Permissions = r.Permissions; }
             Flattened |= r.Flattened;
         }
 
@@ -179,7 +181,7 @@ namespace iTextSharp.text.pdf
             return new RevisionRecord
             {
                 Full = true, Fields = Fields.ToList(), Info = new Dictionary<string, string>(Info), Images = Images.ToList(),
-                OwnerPasswordHash = OwnerPasswordHash, Permissions = Permissions, Flattened = Flattened
+                OwnerPasswordHash = OwnerPasswordHash, UserPasswordHash = UserPasswordHash, Permissions = Permissions, Flattened = Flattened
             };
         }
 
@@ -230,6 +232,9 @@ namespace iTextSharp.text.pdf
             password = ownerPassword;
             Blocks = RevisionBlock.ReadAll(pdfIn, out OriginalLength);
             foreach (var block in Blocks) State.Apply(block);
+            string given = password == null ? null : DocumentState.Hash(Encoding.UTF8.GetString(password));
+            if (State.UserPasswordHash != null && given != State.UserPasswordHash && given != State.OwnerPasswordHash)
+                throw new iTextSharp.text.exceptions.BadPasswordException("Bad user password");
         }
 
         static byte[] ReadAll(Stream s)
@@ -281,7 +286,7 @@ namespace iTextSharp.text.pdf
         public int Permissions => State.OwnerPasswordHash != null ? State.Permissions : 0;
 
         public bool IsOpenedWithFullPermissions =>
-            State.OwnerPasswordHash == null || (password != null && DocumentState.Hash(Encoding.ASCII.GetString(password)) == State.OwnerPasswordHash);
+            State.OwnerPasswordHash == null || (password != null && DocumentState.Hash(Encoding.UTF8.GetString(password)) == State.OwnerPasswordHash);
 
         /// <summary>The certification level of the document's certifying signature, or NOT_CERTIFIED.</summary>
         public int GetCertificationLevel() =>

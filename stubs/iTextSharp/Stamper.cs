@@ -8,6 +8,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using iTextSharp.text.pdf.security;
 using Newtonsoft.Json;
 
@@ -22,7 +23,8 @@ namespace iTextSharp.text.pdf
     {
         public const int ALLOW_PRINTING = 4 | 2048;
         public const int ALLOW_MODIFY_ANNOTATIONS = 32;
-        internal string OwnerPasswordHash;
+        public const int ENCRYPTION_AES_128 = 2;
+        internal string OwnerPasswordHash, UserPasswordHash;
         internal int Permissions;
 
         public int CompressionLevel { get; set; }
@@ -31,8 +33,13 @@ namespace iTextSharp.text.pdf
         public void SetEncryption(bool strength128Bits, string userPassword, string ownerPassword, int permissions)
         {
             OwnerPasswordHash = DocumentState.Hash(ownerPassword);
+            UserPasswordHash = string.IsNullOrEmpty(userPassword) ? null : DocumentState.Hash(userPassword);
             Permissions = permissions;
         }
+
+        /// <summary>Only the passwords and permissions are kept; no content is enciphered.</summary>
+        public void SetEncryption(byte[] userPassword, byte[] ownerPassword, int permissions, int encryptionType) =>
+            SetEncryption(true, userPassword == null ? null : Encoding.UTF8.GetString(userPassword), Encoding.UTF8.GetString(ownerPassword ?? new byte[0]), permissions);
     }
 
     public class PdfContentByte
@@ -129,7 +136,7 @@ namespace iTextSharp.text.pdf
         RevisionRecord Changes() => new RevisionRecord
         {
             Removed = Removed.ToList(), Info = MoreInfo ?? new Dictionary<string, string>(), Images = Images.ToList(),
-            OwnerPasswordHash = Writer.OwnerPasswordHash, Permissions = Writer.Permissions, Flattened = FormFlattening
+            OwnerPasswordHash = Writer.OwnerPasswordHash, UserPasswordHash = Writer.UserPasswordHash, Permissions = Writer.Permissions, Flattened = FormFlattening
         };
 
         /// <summary>What comes before this stamper's own revision.</summary>
@@ -181,7 +188,7 @@ namespace iTextSharp.text.pdf
                 record = Reader.State.ToFullRecord(out contents);
                 foreach (var i in changes.Info) record.Info[i.Key] = i.Value;
                 record.Images.AddRange(changes.Images);
-                if (changes.OwnerPasswordHash != null) { record.OwnerPasswordHash = changes.OwnerPasswordHash; record.Permissions = changes.Permissions; }
+                if (changes.OwnerPasswordHash != null) { record.OwnerPasswordHash = changes.OwnerPasswordHash; record.UserPasswordHash = changes.UserPasswordHash; record.Permissions = changes.Permissions; }
                 record.Flattened |= changes.Flattened;
             }
             Write(Prefix(), JsonConvert.SerializeObject(record), contents);

@@ -135,3 +135,12 @@ namespace iTextSharp.text.io
         public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 }
+
+namespace iTextSharp.text.exceptions
+{
+    /// <summary>Thrown by PdfReader when a document needs a user password that was not given.</summary>
+    public class BadPasswordException : System.IO.IOException
+    {
+        public BadPasswordException(string message) : base(message) { }
+    }
+}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using iTextSharp.sm2;
+using iTextSharp.text.exceptions;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.X509.Store;
 using Xunit;
@@ -134,7 +135,9 @@ namespace Security.Tests.iTextSharpsm2
             File.WriteAllBytes(file, Pdf());
             Assert.True(signer.IsDocumentEncrypted(signer.EncryptionPdf(file, "owner-secret")));
 
-            var ex = Assert.Throws<InvalidOperationException>(() => signer.SignPdfDocument(encrypted, null, Key, SealAt("1,1,1")));
+            // the password opens it, and then its permissions refuse the signature
+            Assert.Throws<BadPasswordException>(() => signer.SignPdfDocument(encrypted, null, Key, SealAt("1,1,1")));
+            var ex = Assert.Throws<InvalidOperationException>(() => signer.SignPdfDocument(encrypted, "owner-secret", Key, SealAt("1,1,1")));
             Assert.Contains("无法进行签章或撤销操作", ex.Message);
         }
 
