@@ -663,10 +663,10 @@ namespace ESealASN1Lib
                 //是时间字符串
                 try
                 {
-                    // Only text of at most 12 characters ending in Z is read as UTCTime, such as
-                    // the 11-character YYMMDDhhmmZ form. Longer text goes to the general parse
-                    // below.
-                    if (tiStr.EndsWith("z", StringComparison.OrdinalIgnoreCase) && tiStr.Length < 13)
+                    // Text of at most 13 characters ending in Z is read as UTCTime: the
+                    // 11-character YYMMDDhhmmZ form or the 13-character YYMMDDhhmmssZ form.
+                    // Longer text goes to the general parse below.
+                    if (tiStr.EndsWith("z", StringComparison.OrdinalIgnoreCase) && tiStr.Length <= 13)
                     {
                         DerUtcTime der = new DerUtcTime(tiStr);
                         eSSignatureData.toSign.timeInfo = der.ToDateTime();

@@ -248,12 +248,12 @@ namespace ESealASN1Lib
                             ? BuildDerSequenceOf(val)
                             : BuildDerSetOf(val);
 
-                        // Empty collections give null; an Optional property then adds a null
-                        // element to the vector.
+                        // Empty collections give null; an Optional property is then left out.
                         if (null == seqOf && !asn1Attr.Optional)
                         {
                             throw new ArgumentException("[" + prop.Name + "]上Optional标记为false时数据项不应为空。");
                         }
+                        if (null == seqOf) continue;
 
                         if (null != asn1Attr.TagNo)
                         {
@@ -317,9 +317,9 @@ namespace ESealASN1Lib
             Asn1EncodableVector objs = new Asn1EncodableVector();
             foreach (var item in list)
             {
-                // System types become single nodes via the value-type mapping; other items are
-                // encoded as model sequences.
-                if (item.GetType().FullName.StartsWith("System."))
+                // System types and null items become single nodes via the value-type mapping;
+                // other items are encoded as model sequences.
+                if (null == item || item.GetType().FullName.StartsWith("System."))
                 {
                     objs.Add(BuildAsn1Encodable( item));
                 }
@@ -350,6 +350,7 @@ namespace ESealASN1Lib
             Asn1EncodableVector objs = new Asn1EncodableVector();
             foreach (var item in list)
             {
+                if (null == item) continue;
                 Asn1Encodable setObj;
                 if (item.GetType().FullName.StartsWith("System."))
                 {
@@ -441,13 +442,15 @@ namespace ESealASN1Lib
                         // encoding instead of being parsed item by item.
                         if (prop.PropertyType == typeof(byte[]))
                         {
-                            prop.SetValue(retVal, seq[seqIndex].ToAsn1Object().GetDerEncoded(), null);
+                            prop.SetValue(retVal, nodeObj.GetDerEncoded(), null);
                             seqIndex++;
                             continue;
                         }
                         //属性为一个集合列表(Array)
                         #region 集合列表
-                        IList list = prop.PropertyType.Assembly.CreateInstance(prop.PropertyType.FullName) as IList;
+                        // An array has no parameterless constructor: its items are collected in an
+                        // ArrayList and copied into an array of its element type at the end.
+                        IList list = prop.PropertyType.IsArray ? new ArrayList() : prop.PropertyType.Assembly.CreateInstance(prop.PropertyType.FullName) as IList;
                         var itemType = (Type)null;
                         if (prop.PropertyType.IsGenericType)
                         {
@@ -455,10 +458,7 @@ namespace ESealASN1Lib
                         }
                         else if (prop.PropertyType.IsArray)
                         {
-                            // The element type is looked up by stripping "[]" from the array's
-                            // full name in the same assembly, so element types defined elsewhere
-                            // resolve to null.
-                            itemType = prop.PropertyType.Assembly.GetType(prop.PropertyType.FullName.Replace("[]", string.Empty));
+                            itemType = prop.PropertyType.GetElementType();
                         }
                         else if (prop.PropertyType.FullName.Equals("System.Object", StringComparison.OrdinalIgnoreCase))
                         {
@@ -533,15 +533,14 @@ namespace ESealASN1Lib
                                             }
                                         }
                                     }
-                                    // The dump is of the whole enclosing sequence, not just the
-                                    // current item.
-                                    listEntity = Asn1Dump.DumpAsString(seq, true, true);
+                                    // Any other item is kept as a text dump of itself.
+                                    listEntity = Asn1Dump.DumpAsString(tempObj, true, true);
                                 }
-                                else if (itemType.FullName.Contains("SES_ExtData") && itemType.GetProperties(BindingFlags.Instance | BindingFlags.Public).Length > (sequenceObj as Asn1Sequence).Count)
+                                else if (itemType.FullName.Contains("SES_ExtData") && itemType.GetProperties(BindingFlags.Instance | BindingFlags.Public).Length > (tempObj as Asn1Sequence).Count)
                                 {
                                     //国密签章中ExtDatas/extDataItem在 定义上应为SEQUENCE OF SEQUENCE { OBJECT IDENTIFIER, BOOLEAN Optional, OCTET STRING } ，实际应用中不符合规范
                                     SES_ExtData ext = new SES_ExtData();
-                                    var seqEnum = (sequenceObj as Asn1Sequence).GetEnumerator();
+                                    var seqEnum = (tempObj as Asn1Sequence).GetEnumerator();
                                     while (seqEnum.MoveNext())
                                     {
                                         var obj = GetAsn1NodeValue(seqEnum.Current as Asn1Object, attr.Type, prop.PropertyType);
@@ -551,7 +550,7 @@ namespace ESealASN1Lib
                                         if (obj is byte[]) { ext.extnValue = (byte[])obj; continue; }
                                         // Any value of another type replaces the entry with one
                                         // whose extnID holds a text dump of the whole item.
-                                        ext = new SES_ExtData { extnID = Asn1Dump.DumpAsString(sequenceObj, true, true) };
+                                        ext = new SES_ExtData { extnID = Asn1Dump.DumpAsString(tempObj, true, true) };
                                         break;
                                     }
                                     listEntity = ext;
@@ -573,7 +572,7 @@ namespace ESealASN1Lib
                         // an empty list.
                         if (list.Count > 0)
                         {
-                            prop.SetValue(retVal, list, null);
+                            prop.SetValue(retVal, prop.PropertyType.IsArray ? ((ArrayList)list).ToArray(prop.PropertyType.GetElementType()) : list, null);
                         }
 
                         #endregion

@@ -118,6 +118,7 @@ namespace Security.Tests.ESealASN1Lib
         {
             var utc = Asn1Converter.FromAsn1ESSignature(NewSignature0031(Encoding.ASCII.GetBytes("2405060708Z")));
             Assert.Equal(Created.AddSeconds(-9), utc.toSign.timeInfo.ToUniversalTime());
+            Assert.Equal(Created, Asn1Converter.FromAsn1ESSignature(NewSignature0031(Encoding.ASCII.GetBytes("240506070809Z"))).toSign.timeInfo.ToUniversalTime());
             Assert.Null(utc.timeStamp);
             Assert.True(Verify(utc.toSignData, utc.signature));
             Assert.True(Verify(utc.toSign.eseal.eSealInfoData, utc.toSign.eseal.signedValue));

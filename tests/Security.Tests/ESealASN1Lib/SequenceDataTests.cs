@@ -33,6 +33,16 @@ namespace Security.Tests.ESealASN1Lib
         public string note { get; set; }
     }
 
+    public class Lists
+    {
+        [Asn1Node(Asn1Type.Sequence_Of)]
+        public string[] words { get; set; }
+        [Asn1Node(Asn1Type.Sequence_Of, 3)]
+        public byte[] raw { get; set; }
+        [Asn1Node(Asn1Type.Set_Of, 4, true)]
+        public List<Inner> extras { get; set; }
+    }
+
     public class Shorter
     {
         [Asn1Node(Asn1Type.Integer)]
@@ -67,6 +77,20 @@ namespace Security.Tests.ESealASN1Lib
             Assert.Contains("Tagged [1]", dump);
             Assert.Contains("tagged", dump);
             Assert.Equal("非ASN1结构数据", Asn1Converter.Asn1DataDump(new byte[0]));
+        }
+
+        [Fact]
+        public void ArrayAndRawAndEmptyOptionalCollectionsRoundTrip()
+        {
+            byte[] raw = new Org.BouncyCastle.Asn1.DerSequence(new Org.BouncyCastle.Asn1.DerInteger(7)).GetDerEncoded();
+            var data = Asn1Converter.ToSequenceData(new Lists { words = new[] { "x", "y" }, raw = raw, extras = new List<Inner>() });
+
+            var read = Asn1Converter.FromSequenceData<Lists>(data);
+
+            Assert.Equal(new[] { "x", "y" }, read.words);
+            Assert.Equal(raw, read.raw);
+            Assert.Null(read.extras);
+            Assert.Equal(data, Asn1Converter.ToSequenceData(read));
         }
 
         [Fact]
