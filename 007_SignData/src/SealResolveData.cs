@@ -3,9 +3,9 @@ using System;
 namespace Sign.Data
 {
     /// <summary>
-    /// Authorised-user details read from a seal certificate. Unlike the other seal classes here,
-    /// this one is not marked Serializable.
+    /// Authorised-user details read from a seal certificate.
     /// </summary>
+    [Serializable]
     public class ESealUserData
     {
         /// <summary>
