@@ -182,7 +182,7 @@ namespace AppUpdateLib
                 // stripped, or when it equals organizationId. For example "320100" becomes "3201"
                 // and matches region "320105". An entry of only zeros strips to "", which matches
                 // every region.
-                var regions = (lversion.Version.CoverRegions ?? "").Split(',');
+                var regions = (lversion.Version.CoverRegions ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 bool ok = false;
 
@@ -240,8 +240,9 @@ namespace AppUpdateLib
         }
 
         /// <summary>
-        /// Sends the update outcome and machine details to /Api/ReportUpdate. Success stays false
-        /// unless the static-file branch returns early. Server or parse failures are only logged.
+        /// Sends the update outcome and machine details to /Api/ReportUpdate. Success is true when
+        /// the server accepts the report, or at once for a static-file server. Server or parse
+        /// failures are only logged.
         /// </summary>
         internal static CommandResult UploadClientInfo(bool updateSuccess, string erroInfo, int useTimeMilliseconds, string newVersion)
         {
@@ -293,6 +294,10 @@ namespace AppUpdateLib
                     if (commonResult == null || !commonResult.Success)
                     {
                         FileHelper.WriteErrorLog(new Exception(response), "UploadClientInfo");
+                    }
+                    else
+                    {
+                        result.Success = true;
                     }
                 }
                 catch (Exception ex)
