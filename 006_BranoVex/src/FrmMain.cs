@@ -213,7 +213,7 @@ namespace BranoVex
                 // disturb the update.
                 RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"http\shell\open\command\");
                 string val = key.GetValue("").ToString();
-                Regex reg = new Regex(@"""([^""] +)""");
+                Regex reg = new Regex(@"""([^""]+)""");
                 MatchCollection mc = reg.Matches(val);
                 if (mc.Count > 0)
                 {
@@ -534,9 +534,10 @@ namespace BranoVex
                 }
                 else
                 {
-                    // Loose files keep their path relative to the Update folder. Missing target
-                    // folders are created and existing files are overwritten.
-                    destFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sourceFilePath.Replace(updatePath, ""));
+                    // Loose files keep their path relative to the Update folder (without its leading
+                    // separator, which would make the path rooted). Missing target folders are
+                    // created and existing files are overwritten.
+                    destFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sourceFilePath.Replace(updatePath, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                     destPath = Path.GetDirectoryName(destFile);
                     if (!Directory.Exists(destPath))
                     {

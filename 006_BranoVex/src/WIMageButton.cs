@@ -327,7 +327,7 @@ namespace BranoVex
         [Browsable(true),
         Category("Custom"),
         Description("提醒字体颜色"),
-        DefaultValue(typeof(Color), "251, 228, 255"),
+        DefaultValue(typeof(Color), "251, 251, 251"),
         RefreshProperties(RefreshProperties.Repaint)]
         public Color TipsForeColor
         {

@@ -155,7 +155,7 @@ namespace Security.Tests.BranoVex
         }
 
         [Fact]
-        public void PackageEntriesOutsideTheFolderAreSkipped()
+        public void UpdateFilesLandInTheFolderAndPackageEntriesOutsideAreSkipped()
         {
             string update = Path.Combine(UpdateEnvironment.BaseDir, "Update");
             Directory.CreateDirectory(update);
@@ -169,6 +169,7 @@ namespace Security.Tests.BranoVex
                 new BinaryFormatter().Serialize(ms, bag);
                 File.WriteAllBytes(Path.Combine(update, "UBG_test.gzip"), BufferHelper.GzipCompress(ms.ToArray()));
             }
+            File.WriteAllText(Path.Combine(update, "loose.txt"), "3");
             try
             {
                 using (var form = (Form)Activator.CreateInstance(Updater.GetType("BranoVex.FrmMain")))
@@ -176,11 +177,13 @@ namespace Security.Tests.BranoVex
                     form.GetType().GetMethod("UseUpdate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
                 }
                 Assert.True(File.Exists(Path.Combine(UpdateEnvironment.BaseDir, "inside.txt")));
+                Assert.Equal("3", File.ReadAllText(Path.Combine(UpdateEnvironment.BaseDir, "loose.txt")));
                 Assert.False(File.Exists(Path.Combine(UpdateEnvironment.BaseDir, "..", "outside.txt")));
             }
             finally
             {
                 File.Delete(Path.Combine(UpdateEnvironment.BaseDir, "inside.txt"));
+                File.Delete(Path.Combine(UpdateEnvironment.BaseDir, "loose.txt"));
                 Directory.Delete(update, true);
             }
         }
