@@ -177,8 +177,8 @@ namespace ObtaRa
                 {
                     //从返回行获取属性值
                     object val = dr[p.Name];
-                    //根据实际查询到的值到对应类型
-                    object newVal = Convert.ChangeType(val, p.PropertyType);
+                    //根据实际查询到的值到对应类型(可空类型按其基础类型转换)
+                    object newVal = Convert.ChangeType(val, Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType);
                     //设置默认值类型的值
                     p.SetValue(t, newVal, null);
                 }
@@ -247,9 +247,7 @@ namespace ObtaRa
                     // The seed changes once a minute, so renders within the same minute get the
                     // same row offsets.
                     var rand = new Random((int)ts.TotalMinutes);
-                    // The vertical bound uses width, not height; tall images may be covered only
-                    // while the loop stays above width*1.88.
-                    while (h_start < width * wP) //高度
+                    while (h_start < height * wP) //高度
                     {
                         w_start = -width * wP;
                         // Each row gets a random extra horizontal gap to stagger the text; the

@@ -159,7 +159,7 @@ namespace ObtaRa
                 else if (field.PropertyType.FullName.Contains("System.DateTime"))
                 {
                     var flag = $"date_{field.Name}";
-                    var tags = tagList.Where(c => c.StartsWith(flag));
+                    var tags = tagList.Where(c => c.Equals(flag) || c.StartsWith(flag + "_"));
                     if (tags == null || tags.Count().Equals(0))
                     {
                         continue;
@@ -200,9 +200,9 @@ namespace ObtaRa
                 else
                 {
                     var flag = $"txt_{field.Name}";
-                    // StartsWith also matches longer property names, for example txt_Name against
-                    // txt_NameX; the checks below filter those out.
-                    var tags = tagList.Where(c => c.StartsWith(flag));
+                    // The mark is the flag itself or the flag followed by "_", so txt_Name takes
+                    // neither txt_NameX nor txt_NameX_M1.
+                    var tags = tagList.Where(c => c.Equals(flag) || c.StartsWith(flag + "_"));
                     if (tags == null || tags.Count().Equals(0))
                     {
                         continue;

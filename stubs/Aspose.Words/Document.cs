@@ -166,6 +166,22 @@ namespace Aspose.Words.Drawing
     public class ImageData
     {
         public byte[] ImageBytes { get; set; }
+
+        /// <summary>The picture's own size, read from its bytes.</summary>
+        public ImageSize ImageSize
+        {
+            get
+            {
+                using (var image = System.Drawing.Image.FromStream(new System.IO.MemoryStream(ImageBytes)))
+                    return new ImageSize { WidthPoints = image.Width * 72.0 / image.HorizontalResolution, HeightPoints = image.Height * 72.0 / image.VerticalResolution };
+            }
+        }
+    }
+
+    public class ImageSize
+    {
+        public double WidthPoints { get; internal set; }
+        public double HeightPoints { get; internal set; }
     }
 
     /// <summary>Only WordUtils' uncalled helpers use shapes: they keep what is set and are not drawn.</summary>

@@ -66,7 +66,7 @@ namespace ObtaRa.DB
                 var connData = new SealData()
                 {
                     CreateTime = Time.GetServerOrLocalTime(ref filterTime),
-                    OrganizationId = seal.SealId,
+                    OrganizationId = seal.OrganizationId,
                     OrganizationName = seal.OrganizationName,
                     OrganizationUSCC = seal.OrganizationUSCC,
                     SealApproveDepartmenName = seal.SealApproveDepartmenName,
@@ -316,8 +316,8 @@ namespace ObtaRa.DB
                 var connData = new LogData()
                 {
                     CreateTime = Time.GetServerOrLocalTime(ref filterTime),
-                    LogCertNo = "",
-                    LogCertSubject = "",
+                    LogCertNo = certNo,
+                    LogCertSubject = certSubject,
                     LogDocId = docId,
                     LogDocMemo = docMemo,
                     LogDocTitle = docTitle,

@@ -105,6 +105,12 @@ namespace ObtaRa.Word
             }
 
             img.ImageData.ImageBytes = imageData;
+            // An empty or malformed size leaves the picture at its own size.
+            if (width * height <= 0)
+            {
+                img.Width = img.ImageData.ImageSize.WidthPoints;
+                img.Height = img.ImageData.ImageSize.HeightPoints;
+            }
             builder.MoveToBookmark(bookMarkName);
             builder.InsertNode(img);
         }
@@ -175,22 +181,28 @@ namespace ObtaRa.Word
 
             for (int ii = 0; ii < data.Rows.Count; ii++)
             {
+                // Only this table's marks count as columns; a mark whose column the data table
+                // lacks still takes its column, left empty.
+                int column = -1;
                 for (int jj = 0; jj < columnNames.Count; jj++)
                 {
                     string cell = columnNames[jj];
+
+                    //必须列名以tab_开始，否则跳出，防止跨表填充，列名数据表必须有
+                    if (!cell.StartsWith(tabMark)) continue;
+                    column++;
 
                     //Word标签中的列名
 
                     string colTxt = cell.Split('_')[2 + start];
 
-                    //必须列名以tab_开始，否则跳出，防止跨表填充，列名数据表必须有
-                    if (!cell.StartsWith(tabMark) || !data.Columns.Contains(colTxt)) continue;
+                    if (!data.Columns.Contains(colTxt)) continue;
 
                     //注意！！！ builder移动到Bookmark的单元格后对Bookmark进行删除，
                     //此时无法继续写入！
                     string writeTxt = data.Rows[ii][colTxt].ToString();
                     //按照原始位置处理，会出现grid_index未完全拆分错误
-                    builder.MoveToCell(cellLocation.TableIndex, cellLocation.RowIndex + ii, cellLocation.ColumnIndex + jj, 0);
+                    builder.MoveToCell(cellLocation.TableIndex, cellLocation.RowIndex + ii, cellLocation.ColumnIndex + column, 0);
                     builder.Write(writeTxt);
                 }
             }
@@ -332,16 +344,16 @@ namespace ObtaRa.Word
                 string markTag = markSpan[markSpan.Length - 1].ToUpper();
                 bool isMergeAttri = false;
 
-                // Reads the cell count from the last '_' part ("C9"); if that part is "M2", it
-                // tries the part before it once. Any other ending leaves cellCount at 0 and the
-                // mark is skipped.
+                // Reads the cell count from the last '_' part ("C9"); if that part is not a cell
+                // count, such as "M2", it tries the part before it once. Without a cell count
+                // the mark is skipped.
                 while (true)
                 {
                     if (markTag.StartsWith("C") && markTag.Length >= 2 && int.TryParse(markTag.Substring(1), out cellCount))
                         break;
                     int rowCount = 0;
                     //如果单元格尾部标记为合并行则做如下处理，显示为Cn_Mx标志目前不完善
-                    if (markTag.StartsWith("M") && markTag.Length >= 2 && int.TryParse(markTag.Substring(1), out rowCount) && !isMergeAttri)
+                    if (markTag.StartsWith("M") && markTag.Length >= 2 && int.TryParse(markTag.Substring(1), out rowCount) && isMergeAttri)
                         break;
                     if (isMergeAttri)
                         break;

@@ -1,6 +1,8 @@
 using System;
+using System.Data;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using ObtaRa;
 using Xunit;
 
@@ -9,6 +11,21 @@ namespace Security.Tests.ObtaRa
     [Collection("report folder")]
     public class FileUtilsTests
     {
+        public class Counted
+        {
+            public int? Count { get; set; }
+        }
+
+        [Fact]
+        public void RowsConvertIntoNullableProperties()
+        {
+            var table = new DataTable();
+            table.Columns.Add("Count", typeof(long));
+            table.Rows.Add(3L);
+            table.Rows.Add(DBNull.Value);
+            Assert.Equal(new int?[] { 3, null }, FileUtils.ConvertTableToList<Counted>(table).Select(c => c.Count));
+        }
+
         [Fact]
         public void CopiesAndClearsFiles()
         {

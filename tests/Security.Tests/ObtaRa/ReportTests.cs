@@ -101,8 +101,10 @@ namespace Security.Tests.ObtaRa
         public class Dated
         {
             public DateTime Signed { get; set; }
+            public DateTime SignedOn { get; set; }
             public DateTime Due { get; set; }
             public string Title { get; set; }
+            public string TitleNote { get; set; }
             public string Other { get; set; }
         }
 
@@ -110,7 +112,8 @@ namespace Security.Tests.ObtaRa
         public void DatesTakeTheirFormatAndTextTakesItsMark()
         {
             string template = Docx(Mark("date_Signed_3", "签署：") + Mark("date_Signed_M04", "时刻：") + Mark("date_Due", "到期：") +
-                Mark("txt_Title", "标题：") + Mark("txt_Title_M1", "副本：") + Mark("txt_Title_X", "不填：") + Mark("txt_TitleX", "不符：") + Mark("s_txt_Other", "追加："));
+                Mark("txt_Title", "标题：") + Mark("txt_Title_M1", "副本：") + Mark("txt_Title_X", "不填：") + Mark("txt_TitleX", "不符：") + Mark("s_txt_Other", "追加：") +
+                Mark("date_SignedOn_1", "签于：") + Mark("txt_TitleNote_M1", "附注："));
 
             string text = PdfText(Generate(template, new Dated { Signed = new DateTime(2026, 1, 2, 3, 4, 5), Due = DateTime.MaxValue, Title = "合同", Other = "后填" }));
 
@@ -121,12 +124,46 @@ namespace Security.Tests.ObtaRa
             Assert.Contains("副本：合同", text);
             Assert.DoesNotContain("不填：合同", text);
             Assert.DoesNotContain("不符：合同", text);
+            // a longer property's marks take only that property's value
+            Assert.DoesNotContain("2026-1-2", text);
+            Assert.DoesNotContain("附注：合同", text);
             Assert.DoesNotContain("后填", text);
 
             // in append mode only the s_ marks are filled
             string appended = PdfText(Generate(template, new Dated { Title = "合同", Other = "后填" }, append: true));
             Assert.Contains("追加：后填", appended);
             Assert.DoesNotContain("标题：合同", appended);
+        }
+
+        static string Cell(string mark = null, string text = "") =>
+            "<w:tc>" + (mark == null ? "<w:p><w:r><w:t>" + text + "</w:t></w:r></w:p>" : Mark(mark, text)) + "</w:tc>";
+
+        [Fact]
+        public void TableColumnsSplitTextAndFloatingPictureLandInPlace()
+        {
+            string file = Docx("<w:tbl><w:tr>" + Cell("tab_Rows_A", "甲列") + Cell("tab_Rows_B", "乙列") + "</w:tr><w:tr>" + Cell("tab_Rows_R_1") + Cell() + "</w:tr></w:tbl>" +
+                "<w:tbl><w:tr>" + Cell("pd_spt_C2_M2") + Cell() + "</w:tr></w:tbl>" + Mark("stamp_seal"));
+            var doc = new Aspose.Words.Document(file);
+            var builder = new Aspose.Words.DocumentBuilder(doc);
+            var data = new DataTable();
+            data.Columns.Add("A");
+            data.Columns.Add("B");
+            data.Rows.Add("a1", "b1");
+
+            // a mark of another table takes no column of this one
+            global::ObtaRa.Word.WordUtils.AddDataToTabel(doc, builder, "tab_Rows_R_1", data, new System.Collections.Generic.List<string> { "tab_Other_A", "tab_Rows_A", "tab_Rows_B" });
+            // C2 is read from before the merge marker M2
+            global::ObtaRa.Word.WordUtils.AddSplitText(doc, builder, new System.Collections.Generic.List<string> { "pd_spt_C2_M2" }, "丙丁");
+            // no size given: the picture keeps its own
+            global::ObtaRa.Word.WordUtils.InsertShape(doc, builder, "stamp_seal", "", iTextSharpsm2.SigningKeys.SealPicture());
+
+            var shape = builder.CurrentParagraph.ChildNodes.OfType<Aspose.Words.Drawing.Shape>().Single();
+            Assert.True(shape.Width > 0 && shape.Height > 0);
+            string pdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf");
+            doc.Save(pdf, Aspose.Words.SaveFormat.Pdf);
+            string text = PdfText(pdf);
+            Assert.Contains("a1 | b1", text);
+            Assert.Contains("丙 | 丁", text);
         }
     }
 }

@@ -101,9 +101,13 @@ namespace Security.Tests.ObtaRa
             foreach (SealSignType type in Enum.GetValues(typeof(SealSignType)))
                 Assert.True(SQLiteDbMgr.AddSignLog(Sealed("c"), Key, type, NewFile(), title, "", "", "", false).Success);
             for (int type = 1; type <= 4; type++)
-                Assert.True(SQLiteDbMgr.AddDocLog(type, title, "").Success);
+                Assert.True(SQLiteDbMgr.AddDocLog(type, title, "", "SN" + type, "CN=Op").Success);
 
-            var names = Table(SQLiteDbMgr.GetLogInfo(docTitle: title)).Rows.Cast<DataRow>().Select(r => (string)r["LogSignType"]);
+            var rows = Table(SQLiteDbMgr.GetLogInfo(docTitle: title)).Rows.Cast<DataRow>();
+            var names = rows.Select(r => (string)r["LogSignType"]);
+            var deleted = rows.Single(r => (string)r["LogSignType"] == "删除文档");
+            Assert.Equal("SN4", deleted["LogCertNo"]);
+            Assert.Equal("CN=Op", deleted["LogCertSubject"]);
 
             Assert.Equal(new[] { "普通盖章", "批量盖章", "骑缝章", "手写签名", "连续签盖", "保存文档", "打印文档", "撤销签章", "删除文档" }.OrderBy(n => n), names.OrderBy(n => n));
             Assert.Empty(Table(SQLiteDbMgr.GetDocInfo(title: title)).Rows);
