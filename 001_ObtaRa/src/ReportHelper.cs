@@ -200,9 +200,9 @@ namespace ObtaRa
                 else
                 {
                     var flag = $"txt_{field.Name}";
-                    // The mark is the flag itself or the flag followed by "_", so txt_Name takes
-                    // neither txt_NameX nor txt_NameX_M1.
-                    var tags = tagList.Where(c => c.Equals(flag) || c.StartsWith(flag + "_"));
+                    // StartsWith also matches longer property names, for example txt_Name against
+                    // txt_NameX; the checks below filter those out.
+                    var tags = tagList.Where(c => c.StartsWith(flag));
                     if (tags == null || tags.Count().Equals(0))
                     {
                         continue;
@@ -215,9 +215,9 @@ namespace ObtaRa
                             if (strs.Length > 2)
                             {
                                 var moreFlg = strs[2].ToUpper();
-                                // Suffixed text tags only bind when the suffix starts with "M", as
-                                // in txt_Name_M1.
-                                if (!moreFlg.StartsWith("M"))
+                                // Suffixed text tags only bind to their own property and when the
+                                // suffix starts with "M", as in txt_Name_M1.
+                                if (!moreFlg.StartsWith("M") || strs[1] != field.Name)
                                 {
                                     continue;
                                 }

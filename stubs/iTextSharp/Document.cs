@@ -215,7 +215,8 @@ namespace iTextSharp.text.pdf
         internal readonly long OriginalLength;
         internal readonly List<RevisionBlock> Blocks;
         internal readonly DocumentState State = new DocumentState();
-        readonly byte[] password;
+        /// <summary>SHA-256 (hex) of the password the reader was given, or null.</summary>
+        readonly string givenHash;
         AcroFields acroFields;
 
         public PdfReader(byte[] pdfIn) : this(pdfIn, null) { }
@@ -229,11 +230,10 @@ namespace iTextSharp.text.pdf
             string head = Encoding.ASCII.GetString(pdfIn, 0, Math.Min(1024, pdfIn.Length));
             if (!head.Contains("%PDF-")) throw new IOException("PDF header signature not found.");
             Data = pdfIn;
-            password = ownerPassword;
+            givenHash = ownerPassword == null ? null : DocumentState.Hash(Encoding.UTF8.GetString(ownerPassword));
             Blocks = RevisionBlock.ReadAll(pdfIn, out OriginalLength);
             foreach (var block in Blocks) State.Apply(block);
-            string given = password == null ? null : DocumentState.Hash(Encoding.UTF8.GetString(password));
-            if (State.UserPasswordHash != null && given != State.UserPasswordHash && given != State.OwnerPasswordHash)
+            if (State.UserPasswordHash != null && givenHash != State.UserPasswordHash && givenHash != State.OwnerPasswordHash)
                 throw new iTextSharp.text.exceptions.BadPasswordException("Bad user password");
         }
 
@@ -286,7 +286,7 @@ namespace iTextSharp.text.pdf
         public int Permissions => State.OwnerPasswordHash != null ? State.Permissions : 0;
 
         public bool IsOpenedWithFullPermissions =>
-            State.OwnerPasswordHash == null || (password != null && DocumentState.Hash(Encoding.UTF8.GetString(password)) == State.OwnerPasswordHash);
+            State.OwnerPasswordHash == null || givenHash == State.OwnerPasswordHash;
 
         /// <summary>The certification level of the document's certifying signature, or NOT_CERTIFIED.</summary>
         public int GetCertificationLevel() =>
