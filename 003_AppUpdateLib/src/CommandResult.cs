@@ -1,4 +1,3 @@
-using JsonSimple;
 using System;
 
 namespace AppUpdateLib

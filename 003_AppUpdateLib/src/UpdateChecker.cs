@@ -1,4 +1,4 @@
-using JsonSimple;
+using Newtonsoft.Json;
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -135,7 +135,7 @@ namespace AppUpdateLib
                     throw new Exception(response.IndexOf("</h1>")>0?response.Substring(response.IndexOf("</h1>")):response);
                 }
 
-                var lversion = Json.JsonConvert.DeserializeObject<LastVersonCommandResult>(response);
+                var lversion = JsonConvert.DeserializeObject<LastVersonCommandResult>(response);
 
                 if (lversion == null)
                 {
@@ -290,7 +290,7 @@ namespace AppUpdateLib
 
                 try
                 {
-                    var commonResult = Json.JsonConvert.DeserializeObject<CommandResult>(response);
+                    var commonResult = JsonConvert.DeserializeObject<CommandResult>(response);
                     if (commonResult == null || !commonResult.Success)
                     {
                         FileHelper.WriteErrorLog(new Exception(response), "UploadClientInfo");
