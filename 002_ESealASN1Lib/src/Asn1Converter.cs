@@ -45,7 +45,7 @@ namespace ESealASN1Lib
             }
             // Signing data is just eSealInfo. The stored record also carries cert, signAlgID and
             // signedValue, which are not checked above.
-            var obj = forSigning == true ? eSealData.eSealInfo as Object : eSealData;
+            var obj = forSigning ? eSealData.eSealInfo as object : eSealData;
             return Utils.BuildDerSequence(obj).GetDerEncoded();
         }
 
@@ -202,8 +202,8 @@ namespace ESealASN1Lib
                 // Element 1 of the to-be-signed sequence is the embedded seal record. Its element
                 // 0 is the seal info, whose exact DER is stored so the seal's signature can be
                 // checked against the bytes as read.
-                var eSealInfo = ((root as Asn1Sequence)[0] as Asn1Sequence)[1] as Asn1Sequence;
-                byte[] eSealInfoData = eSealInfo[0].GetDerEncoded();
+                var eSeal = ((root as Asn1Sequence)[0] as Asn1Sequence)[1] as Asn1Sequence;
+                byte[] eSealInfoData = eSeal[0].GetDerEncoded();
                 eSSignatureData.toSign.eseal.eSealInfoData = eSealInfoData;
             }
             if (eSSignatureData != null)
@@ -285,8 +285,8 @@ namespace ESealASN1Lib
                 throw new Exception("解析文档原文属性失败.");
             }
             //按JSON格式解
-            JavaScriptSerializer Json = new JavaScriptSerializer();
-            return Json.Serialize(obj);
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            return serializer.Serialize(obj);
         }
 
         /// <summary>。
@@ -374,11 +374,11 @@ namespace ESealASN1Lib
         /// <returns></returns>
         public static int GetDataVersion(byte[] sealOrSignData, bool isSealData = false)
         {
-            int index = Utils.GetDataVersion(sealOrSignData, out int intVer, isSealData);
-            if (index == 4)
+            int version = Utils.GetDataVersion(sealOrSignData, out int rootNodesCount, isSealData);
+            if (version == 4)
             {
                 //Vid为4时，看是不是3.0数据，以防Ver=04
-                if (intVer < 4)
+                if (rootNodesCount < 4)
                 {
                     try
                     {
@@ -393,7 +393,7 @@ namespace ESealASN1Lib
                         // 4444 is the result when the header claims version 4 but the data parses
                         // as a 3.1 record. It is any value other than 4, so FromAsn1ESeal and
                         // FromAsn1ESignature send such data down the 3.1 parse-and-upgrade path.
-                        index = 4444;
+                        version = 4444;
                     }
                     catch
                     {
@@ -430,7 +430,7 @@ namespace ESealASN1Lib
                     }
                 }
             }
-            return index;
+            return version;
         }
 
         /// <summary>
@@ -580,16 +580,16 @@ namespace ESealASN1Lib
                 }
                 eSSignatureData = Utils.GetSequenceValue(typeof(SESSignatureData0031), root) as SESSignatureData0031;
                 eSSignatureData.toSignData = (root as Asn1Sequence)[0].GetDerEncoded();
-                // tBS[1] is the embedded seal record and its [1] is the sign-info sequence. The
+                // tbsSign[1] is the embedded seal record and its [1] is the sign-info sequence. The
                 // seal's signed bytes are rebuilt in the same three-element layout as
                 // From0031ESeal.
-                Asn1Sequence tBS = ((root as Asn1Sequence)[0] as Asn1Sequence);
-                Asn1Sequence sES_SEAL_INFO = tBS[1] as Asn1Sequence;
-                Asn1Sequence bS = sES_SEAL_INFO[1] as Asn1Sequence;
+                Asn1Sequence tbsSign = (root as Asn1Sequence)[0] as Asn1Sequence;
+                Asn1Sequence eSeal = tbsSign[1] as Asn1Sequence;
+                Asn1Sequence signInfo = eSeal[1] as Asn1Sequence;
                 Asn1EncodableVector v = new Asn1EncodableVector();
-                v.Add(sES_SEAL_INFO[0]);
-                v.Add(bS[0]);
-                v.Add(bS[1]);
+                v.Add(eSeal[0]);
+                v.Add(signInfo[0]);
+                v.Add(signInfo[1]);
                 byte[] eSealInfoData = (new DerSequence(v)).GetDerEncoded();
                 eSSignatureData.toSign.eseal.eSealInfoData = eSealInfoData;
             }

@@ -582,8 +582,8 @@ namespace ESealASN1Lib
                         #region  SignatureAlgorithm为TBSCertList内嵌字段，且为SEQUENCE结构。
                         // A SEQUENCE under an Object_Identifier attribute is read as an
                         // AlgorithmIdentifier and only its OID string is stored.
-                        AlgorithmIdentifier adgId = AlgorithmIdentifier.GetInstance(nodeObj);
-                        prop.SetValue(retVal, adgId.Algorithm.Id, null);
+                        AlgorithmIdentifier algorithmId = AlgorithmIdentifier.GetInstance(nodeObj);
+                        prop.SetValue(retVal, algorithmId.Algorithm.Id, null);
                         #endregion
                     }
                     else
@@ -616,10 +616,10 @@ namespace ESealASN1Lib
         /// 获取ASN.1数据的版本号
         /// </summary>
         /// <param name="data"></param>
-        /// <param name="seqFFCNodesCount">返回Content[0]的项目数。</param>
+        /// <param name="rootNodesCount">返回根节点的项目数。</param>
         /// <param name="isSeal">是否印章数据</param>
         /// <returns></returns>
-        public static int GetDataVersion(byte[] data, out int seqFFCNodesCount,bool isSeal=false)
+        public static int GetDataVersion(byte[] data, out int rootNodesCount,bool isSeal=false)
         {
             int ver = 0;
             int sealNodesCount;
@@ -627,38 +627,38 @@ namespace ESealASN1Lib
             {
                 using (Asn1InputStream ais = new Asn1InputStream(data))
                 {
-                    Asn1Object tsop = ais.ReadObject();
-                    if (null == tsop || tsop is Asn1Null || tsop == null)
+                    Asn1Object root = ais.ReadObject();
+                    if (null == root || root is Asn1Null)
                         throw new ArgumentException("数据格式错误.");
-                    tsop = tsop.ToAsn1Object();
-                    if (!(tsop is Asn1Sequence))
+                    root = root.ToAsn1Object();
+                    if (!(root is Asn1Sequence))
                         throw new ArgumentException("数据格式错误，根节点应为[SEQUENCE]类型.");
-                    Asn1Sequence seqEle = tsop as Asn1Sequence;
-                    Asn1Object seqFFC1 = seqEle[0].ToAsn1Object();
-                    if (!(seqFFC1 is Asn1Sequence))
+                    Asn1Sequence rootSeq = root as Asn1Sequence;
+                    Asn1Object firstNode = rootSeq[0].ToAsn1Object();
+                    if (!(firstNode is Asn1Sequence))
                         throw new ArgumentException("数据格式错误.");
                     // The out value is the root node count, not the count inside the first child.
-                    seqFFCNodesCount = seqEle.Count;
-                    var vObj = (seqFFC1 as Asn1Sequence)[0].ToAsn1Object();
+                    rootNodesCount = rootSeq.Count;
+                    var versionNode = (firstNode as Asn1Sequence)[0].ToAsn1Object();
                     if (isSeal)
                     {
-                        if (!(vObj is Asn1Sequence)) throw new ArgumentException("数据格式错误.");
-                        var verTypeObj = GetAsn1NodeValue((vObj as Asn1Sequence)[0].ToAsn1Object());
+                        if (!(versionNode is Asn1Sequence)) throw new ArgumentException("数据格式错误.");
+                        var verTypeObj = GetAsn1NodeValue((versionNode as Asn1Sequence)[0].ToAsn1Object());
                         if (!"ES".Equals((verTypeObj ?? "").ToString(), StringComparison.OrdinalIgnoreCase))
                         {
                             throw new ArgumentException("数据格式错误,无ES头标识.");
                         }
-                        vObj = (vObj as Asn1Sequence)[1].ToAsn1Object();
+                        versionNode = (versionNode as Asn1Sequence)[1].ToAsn1Object();
                     }
                     else
                     {
                         // Signature data also validates the embedded seal found at position 1 of
                         // the first node; that version is discarded.
-                        GetDataVersion((seqFFC1 as Asn1Sequence)[1].ToAsn1Object().GetDerEncoded(), out sealNodesCount,true);
+                        GetDataVersion((firstNode as Asn1Sequence)[1].ToAsn1Object().GetDerEncoded(), out sealNodesCount,true);
                     }
-                    object tmpVer = GetAsn1NodeValue(vObj);
-                    if (null == tmpVer || !(tmpVer is int)) throw new ArgumentException("数据格式错误.");
-                    ver = (int)tmpVer;
+                    object versionValue = GetAsn1NodeValue(versionNode);
+                    if (null == versionValue || !(versionValue is int)) throw new ArgumentException("数据格式错误.");
+                    ver = (int)versionValue;
                 }
                 return ver;
             }
