@@ -89,10 +89,10 @@ namespace ObtaRa
         /// </summary>
         public static string GetRoot()
         {
-            // driveList holds fixed, ready drive roots; driveList2 holds "root-freeMB" strings
+            // driveList holds fixed, ready drive roots; driveFreeList holds "root-freeMB" strings
             // built from the same drives.
             var driveList = new List<string>();
-            var driveList2 = new List<string>();
+            var driveFreeList = new List<string>();
             foreach (var driveInfo in DriveInfo.GetDrives())
             {
                 if (driveInfo.DriveType != DriveType.Fixed)
@@ -103,16 +103,16 @@ namespace ObtaRa
                 {
                     driveList.Add($@"{driveInfo.Name}");
                     // Free space in MB, for example 53687091200 bytes gives "C:\-51200".
-                    driveList2.Add($"{driveInfo.Name}-{driveInfo.TotalFreeSpace / 1024f / 1024}");
+                    driveFreeList.Add($"{driveInfo.Name}-{driveInfo.TotalFreeSpace / 1024f / 1024}");
                 }
             }
             // Both lists sort by drive letter first, so the last entry of each is the same,
             // highest-lettered drive.
             driveList.Sort();
-            driveList2.Sort();
+            driveFreeList.Sort();
             // With no fixed drive, or under 100 MB free on the last drive, the application's own
             // drive root is used instead.
-            if (driveList.Count == 0 || float.Parse(driveList2[driveList.Count - 1].Split('-')[1]) < 100)
+            if (driveList.Count == 0 || float.Parse(driveFreeList[driveList.Count - 1].Split('-')[1]) < 100)
             {
                 return Path.GetPathRoot(AppDomain.CurrentDomain.BaseDirectory);
             }
@@ -239,8 +239,7 @@ namespace ObtaRa
                 float w_start = -width * wP;//起始值是包含过背景图片的
                 float h_start = -height * wP;
                 // The ARGB values are alpha 190 and grey 190, giving a semi-transparent grey.
-                var arr = "190,190,190,190".Split(',');
-                using (SolidBrush semiTransBrush = new SolidBrush(Color.FromArgb(int.Parse(arr[0]), int.Parse(arr[1]), int.Parse(arr[2]), int.Parse(arr[3]))))//创建印刷文字的矩形区域并设置其颜色,默认设置比较模糊
+                using (SolidBrush semiTransBrush = new SolidBrush(Color.FromArgb(190, 190, 190, 190)))//创建印刷文字的矩形区域并设置其颜色,默认设置比较模糊
                 {
                     //固定随机数种子
                     var ts = DateTime.Now - new DateTime(2020, 1, 1);

@@ -64,14 +64,14 @@ namespace ObtaRa
             var tagList = new System.Collections.Generic.List<string>();
             // Tag names are collected from form fields and bookmarks without duplicates; they
             // drive every binding below.
-            foreach (FormField filed in doc.Range.FormFields)
+            foreach (FormField formField in doc.Range.FormFields)
             {
-                tagList.Add(filed.Name);
+                tagList.Add(formField.Name);
             }
-            foreach (Bookmark filed in doc.Range.Bookmarks)
+            foreach (Bookmark bookmark in doc.Range.Bookmarks)
             {
-                if (tagList.Contains(filed.Name)) continue;
-                tagList.Add(filed.Name);
+                if (tagList.Contains(bookmark.Name)) continue;
+                tagList.Add(bookmark.Name);
             }
             if (tagList.Count == 0)
             {
@@ -118,8 +118,7 @@ namespace ObtaRa
                         foreach (var insertTag in insertTagList)
                         {
                             // insertTag : tab_name_R_M0,tab_name_R_L,...
-                            var lastPartTagName = insertTag;
-                            if (string.IsNullOrEmpty(lastPartTagName))
+                            if (string.IsNullOrEmpty(insertTag))
                             {
                                 continue;
                             }
@@ -127,9 +126,9 @@ namespace ObtaRa
                             // An insert tag such as tab_Name_R_X has a suffix X at index 4 that
                             // selects the four-part cell tags ending in _X; without a suffix, the
                             // three-part tab_Name_Col tags are used.
-                            if (lastPartTagName.Split('_').Length > 4)
+                            if (insertTag.Split('_').Length > 4)
                             {
-                                moreFlg = lastPartTagName.Split('_')[4];
+                                moreFlg = insertTag.Split('_')[4];
                             }
                             // A property name that itself contains '_' changes the part counts, so
                             // its tags never match.
@@ -144,9 +143,9 @@ namespace ObtaRa
                                 continue;
                             }
                             if (append)
-                                WordUtils.AddDataToTabel(doc, builder, $"s_{insertTag}", dataTable, tags.Select(c => $"s_{c}").ToList());
+                                WordUtils.AddDataToTable(doc, builder, $"s_{insertTag}", dataTable, tags.Select(c => $"s_{c}").ToList());
                             else
-                                WordUtils.AddDataToTabel(doc, builder, insertTag, dataTable, tags.ToList());
+                                WordUtils.AddDataToTable(doc, builder, insertTag, dataTable, tags.ToList());
                         }
 
                     }
@@ -183,9 +182,9 @@ namespace ObtaRa
                                 }
                             }
                             int.TryParse(timeFormat, out range);
-                            var fomart = WordUtils.GetTimeFormat(range);
+                            var format = WordUtils.GetTimeFormat(range);
                             var date = (DateTime)value;
-                            var val = date.ToString(fomart);
+                            var val = date.ToString(format);
                             // DateTime.MaxValue is a sentinel that prints a blank date form to
                             // fill in by hand.
                             if (date.Equals(DateTime.MaxValue))
@@ -251,10 +250,10 @@ namespace ObtaRa
                 if (key.StartsWith("s_"))
                     continue;
                 // Removing a field or bookmark keeps the text already written at it.
-                var filed = doc.Range.FormFields[key];
-                if (filed != null)
+                var formField = doc.Range.FormFields[key];
+                if (formField != null)
                 {
-                    filed.Remove();
+                    formField.Remove();
                 }
                 var bookMark = doc.Range.Bookmarks[key];
                 if (bookMark != null)

@@ -47,10 +47,10 @@ namespace ObtaRa.DB
 
         private static SqlSugarClient DBContext()
         {
-            SqlSugarClient objIDB = new SqlSugarClient(DBConn);
-            objIDB.IsEnableLogEvent = false;
-            objIDB.CommandTimeOut = 15;
-            return objIDB;
+            SqlSugarClient db = new SqlSugarClient(DBConn);
+            db.IsEnableLogEvent = false;
+            db.CommandTimeOut = 15;
+            return db;
         }
 
         internal static ResultData AddSealData(ESealData seal, CertificateBase cert)
@@ -63,7 +63,7 @@ namespace ObtaRa.DB
                 var certSN = Guid.NewGuid().ToString("N");
                 var sealImg = Convert.FromBase64String(seal.SealStamp);
                 bool filterTime = false;
-                var connData = new SealData()
+                var sealData = new SealData()
                 {
                     CreateTime = Time.GetServerOrLocalTime(ref filterTime),
                     OrganizationId = seal.OrganizationId,
@@ -99,12 +99,12 @@ namespace ObtaRa.DB
 
                 using (var db = DBContext())
                 {
-                    db.Insert(connData, true);
+                    db.Insert(sealData, true);
                     db.Insert(certData, true);
                 }
 
                 r.Success = true;
-                r.Data = connData.SealId + "|" + certData.SealCertificateSN;
+                r.Data = sealData.SealId + "|" + certData.SealCertificateSN;
             }
             catch (Exception ex)
             {
@@ -152,23 +152,23 @@ namespace ObtaRa.DB
                     SealId = pInfo.ESealSimpleData?.Id
                 };
 
-                using (var seal100 = ImageHelper.GetShowImage(pInfo.Seal, new System.Drawing.Size()
+                using (var sealImage = ImageHelper.GetShowImage(pInfo.Seal, new System.Drawing.Size()
                 {
                     Height = (int)(seal.SealStampSpecificationHeight / 25.4f * 96),
                     Width = (int)(seal.SealStampSpecificationWidth / 25.4f * 96)
                 }))
                 {
-                    using (var graphics = System.Drawing.Graphics.FromImage(seal100))
+                    using (var graphics = System.Drawing.Graphics.FromImage(sealImage))
                     {
-                        FileUtils.WaterImageText(graphics, seal100.Size, 10.5f, 25, 35, "evridor");
+                        FileUtils.WaterImageText(graphics, sealImage.Size, 10.5f, 25, 35, "evridor");
                     }
-                    seal.SealStamp = Convert.ToBase64String(ImageHelper.ImageToBuffer(seal100));
+                    seal.SealStamp = Convert.ToBase64String(ImageHelper.ImageToBuffer(sealImage));
                 }
             }
             catch { }
 
-            var ar = AddSealData(seal, certificate);
-            var tmp = (ar.Data ?? "").ToString();
+            var sealResult = AddSealData(seal, certificate);
+            var sealKeys = (sealResult.Data ?? "").ToString();
 
             var r = new ResultData();
             r.Success = false;
@@ -187,16 +187,16 @@ namespace ObtaRa.DB
                     File.Copy(signedFile, backupFile);
                 }
 
-                string connId = seal?.SealId;
+                string sealId = seal?.SealId;
                 string certSn = certificate.SerialNumber;
-                var connIdAndSN = (tmp ?? "").Split('|');
-                if (connIdAndSN.Length == 2)
+                var sealIdAndCertSn = (sealKeys ?? "").Split('|');
+                if (sealIdAndCertSn.Length == 2)
                 {
-                    connId = connIdAndSN[0];
-                    certSn = connIdAndSN[1];
+                    sealId = sealIdAndCertSn[0];
+                    certSn = sealIdAndCertSn[1];
                 }
 
-                var convId = Guid.NewGuid().ToString("N");
+                var logId = Guid.NewGuid().ToString("N");
                 var docId = Guid.NewGuid().ToString("N");
 
 
@@ -222,7 +222,7 @@ namespace ObtaRa.DB
                 }
 
                 bool filterTime = false;
-                var connData = new LogData()
+                var logData = new LogData()
                 {
                     CreateTime = Time.GetServerOrLocalTime(ref filterTime),
                     LogCertNo = certSn,
@@ -230,10 +230,10 @@ namespace ObtaRa.DB
                     LogDocId = docId,
                     LogDocMemo = docMemo,
                     LogDocTitle = docTitle,
-                    LogId = convId,
+                    LogId = logId,
                     LogTime = pInfo.SignTime,
                     LogSealConent = seal.SealContent,
-                    LogSealId = connId,
+                    LogSealId = sealId,
                     LogSealUser = seal.SealUserName,
                     LogOperator = docOperator,
                     LogSignType = typeName,
@@ -241,10 +241,10 @@ namespace ObtaRa.DB
 
                 using (var db = DBContext())
                 {
-                    db.Insert(connData, true);
+                    db.Insert(logData, true);
                     if (saveDocInfo)
                     {
-                        var data = new DocData()
+                        var docData = new DocData()
                         {
                             CreateTime = Time.GetServerOrLocalTime(ref filterTime),
                             DocId = docId,
@@ -258,7 +258,7 @@ namespace ObtaRa.DB
                             DocOperator = docOperator,
                             DocKey = Convert.ToBase64String(SymmetricEncrypyHelper.AesEncrypt(Encoding.UTF8.GetBytes(docId + "|" + docTitle), password, true))
                         };
-                        db.Insert(data, true);
+                        db.Insert(docData, true);
                     }
                 }
 
@@ -313,7 +313,7 @@ namespace ObtaRa.DB
                 }
 
                 bool filterTime = false;
-                var connData = new LogData()
+                var logData = new LogData()
                 {
                     CreateTime = Time.GetServerOrLocalTime(ref filterTime),
                     LogCertNo = certNo,
@@ -331,7 +331,7 @@ namespace ObtaRa.DB
 
                 using (var db = DBContext())
                 {
-                    db.Insert(connData, true);
+                    db.Insert(logData, true);
                 }
 
                 r.Success = true;
@@ -379,7 +379,7 @@ namespace ObtaRa.DB
                 File.Copy(file, backupFile);
 
                 bool filterTime = false;
-                var connData = new DocData()
+                var docData = new DocData()
                 {
                     CreateTime = Time.GetServerOrLocalTime(ref filterTime),
                     DocId = docId,
@@ -395,12 +395,12 @@ namespace ObtaRa.DB
                 };
                 if (docMemo.Contains("盖章前"))
                 {
-                    connData.DocName = docTitle;
+                    docData.DocName = docTitle;
                 }
 
                 using (var db = DBContext())
                 {
-                    db.Insert(connData, true);
+                    db.Insert(docData, true);
                 }
 
                 r.Success = true;
@@ -501,8 +501,7 @@ namespace ObtaRa.DB
         {
             using (var db = DBContext())
             {
-                var dt = db.Queryable<DocData>().Where(c => c.DocId == docId).SingleOrDefault();
-                return dt;
+                return db.Queryable<DocData>().Where(c => c.DocId == docId).SingleOrDefault();
             }
         }
 

@@ -35,10 +35,10 @@ namespace ObtaRa.Word
             // widthHeight must not be null: ToUpper on null throws before any check. Anything
             // other than one 'X' leaves width and height at zero, so the image is inserted at its
             // own size.
-            string[] ss = widthHeight.ToUpper().Split('X');
-            if (ss.Length == 2)
+            string[] sizeParts = widthHeight.ToUpper().Split('X');
+            if (sizeParts.Length == 2)
             {
-                if (!double.TryParse(ss[0], out width) || !double.TryParse(ss[1], out height))
+                if (!double.TryParse(sizeParts[0], out width) || !double.TryParse(sizeParts[1], out height))
                 {
                     throw new ArgumentException(string.Format("图片标签[{0}]中宽度或高度设置错误！", bookMarkName));
                 }
@@ -78,10 +78,10 @@ namespace ObtaRa.Word
             double width = 0;
             double height = 0;
 
-            string[] ss = widthHeight.ToUpper().Split('X');
-            if (ss.Length == 2)
+            string[] sizeParts = widthHeight.ToUpper().Split('X');
+            if (sizeParts.Length == 2)
             {
-                if (!double.TryParse(ss[0], out width) || !double.TryParse(ss[1], out height))
+                if (!double.TryParse(sizeParts[0], out width) || !double.TryParse(sizeParts[1], out height))
                 {
                     throw new ArgumentException(string.Format("图片标签[{0}]中宽度或高度设置错误！", bookMarkName));
                 }
@@ -123,24 +123,24 @@ namespace ObtaRa.Word
         /// <param name="tabFieldName">定位标签名称</param>
         /// <param name="data">数据表</param>
         /// <param name="columnNames">标签Word列名列表</param>
-        public static void AddDataToTabel(Aspose.Words.Document doc, DocumentBuilder builder, string tabFieldName, DataTable data, List<string> columnNames)
+        public static void AddDataToTable(Aspose.Words.Document doc, DocumentBuilder builder, string tabFieldName, DataTable data, List<string> columnNames)
         {
             if (string.IsNullOrEmpty(tabFieldName) || data == null || data.Rows.Count == 0) return;
             if (columnNames == null || columnNames.Count == 0) return;
 
             //s_tab_mrjlzk_xm_5  tab_xzsjzk_bm_1:s_tab_XXXX_列名_多出最大行数
-            string[] sss = tabFieldName.Split('_');
+            string[] tagParts = tabFieldName.Split('_');
 
-            if (sss.Length < 4)
+            if (tagParts.Length < 4)
             {
                 throw new ArgumentException(string.Format("数据表定位标签[{0}]中命名不符合规范，拆分长度错误！", tabFieldName));
             }
             //s_tab前缀
-            int start = sss[0] == "s" ? 1 : 0;
+            int start = tagParts[0] == "s" ? 1 : 0;
 
             int maxRow = 0;
             //最大行数
-            if (!int.TryParse(sss[3 + start], out maxRow))
+            if (!int.TryParse(tagParts[3 + start], out maxRow))
             {
                 throw new ArgumentException(string.Format("数据表定位标签[{0}]中最大行数错误！", tabFieldName));
             }
@@ -171,13 +171,13 @@ namespace ObtaRa.Word
                     //反向插入，否则wordML中会重复表格头尾
                     Row row = tableTag.Rows[cellLocation.RowIndex + maxRow - 1];
                     //此处必须使用深度克隆连同其中的单元格均被克隆
-                    Row row2 = (Row)row.Clone(true);
-                    tableTag.InsertBefore(row2, row);
+                    Row newRow = (Row)row.Clone(true);
+                    tableTag.InsertBefore(newRow, row);
                 }
             }
 
             //按行按列创建标签Bookmark
-            string tabMark = start > 0 ? string.Format("s_tab_{0}_", sss[1 + start]) : string.Format("tab_{0}_", sss[1 + start]);
+            string tabMark = start > 0 ? string.Format("s_tab_{0}_", tagParts[1 + start]) : string.Format("tab_{0}_", tagParts[1 + start]);
 
             for (int ii = 0; ii < data.Rows.Count; ii++)
             {
@@ -186,15 +186,15 @@ namespace ObtaRa.Word
                 int column = -1;
                 for (int jj = 0; jj < columnNames.Count; jj++)
                 {
-                    string cell = columnNames[jj];
+                    string columnMark = columnNames[jj];
 
                     //必须列名以tab_开始，否则跳出，防止跨表填充，列名数据表必须有
-                    if (!cell.StartsWith(tabMark)) continue;
+                    if (!columnMark.StartsWith(tabMark)) continue;
                     column++;
 
                     //Word标签中的列名
 
-                    string colTxt = cell.Split('_')[2 + start];
+                    string colTxt = columnMark.Split('_')[2 + start];
 
                     if (!data.Columns.Contains(colTxt)) continue;
 
@@ -267,16 +267,16 @@ namespace ObtaRa.Word
             // Only the first bookmark name decides whether all marks are looked up with the "s_"
             // prefix.
             bool isUserControl = bookmarkNames.First().StartsWith("s_");
-            string valtemp = value.ToString();
+            string valueText = value.ToString();
             //由移动端2016.5.3版本传回的基本类型(只有bool值，整数Int依然不修改，依然按"0/1"输入)无ToString方法？
             if (value.GetType() == typeof(bool))
             {
-                valtemp = (bool)value ? "1" : "0";
+                valueText = (bool)value ? "1" : "0";
             }
 
             // Each comma-separated value ticks the mark named fieldName_value; values with no such
             // mark are skipped silently.
-            string[] checks = valtemp.Split(',');
+            string[] checks = valueText.Split(',');
             //此处做法必须为Word图示字符定义字符集为Wingdings 2
             foreach (string check in checks)
             {
@@ -433,7 +433,7 @@ namespace ObtaRa.Word
         /// 定位单元格的位置
         /// <remarks>单元格所在表格中的行列号，行列号从0开始.</remarks>
         /// </summary>
-        /// <param name="doc">Aspose_.Words对象</param>
+        /// <param name="doc">Aspose.Words对象</param>
         /// <param name="builder">Aspose.Words对象</param>
         /// <param name="cellMark">单元格书签名</param>
         /// <returns></returns>
@@ -508,7 +508,7 @@ namespace ObtaRa.Word
         public static List<Bitmap> WordToImage(Aspose.Words.Document doc)
         {
             float resolution = 130f;
-            Aspose.Words.Saving.ImageSaveOptions imgop = new Aspose.Words.Saving.ImageSaveOptions(Aspose.Words.SaveFormat.Jpeg)
+            Aspose.Words.Saving.ImageSaveOptions saveOptions = new Aspose.Words.Saving.ImageSaveOptions(Aspose.Words.SaveFormat.Jpeg)
             {
                 Resolution = resolution,
                 PrettyFormat = true,
@@ -516,7 +516,7 @@ namespace ObtaRa.Word
                 UseHighQualityRendering = true
             };
 
-            List<Bitmap> lstImg = new List<Bitmap>();
+            List<Bitmap> images = new List<Bitmap>();
 
             // Each page is saved to its own stream and read back as a Bitmap; the streams stay
             // open because a GDI+ Bitmap needs its stream for its whole life. The caller owns and
@@ -524,16 +524,16 @@ namespace ObtaRa.Word
             for (int i = 0; i < doc.PageCount; i++)
             {
                 System.IO.MemoryStream stream = new System.IO.MemoryStream();
-                imgop.PageIndex = i;
-                doc.Save(stream, imgop);
+                saveOptions.PageIndex = i;
+                doc.Save(stream, saveOptions);
                 Bitmap bitmap = new Bitmap(stream);
                 // Sets the bitmap's DPI to the render resolution of 130 so its physical size
                 // matches the page.
                 bitmap.SetResolution(resolution, resolution);
-                lstImg.Add(bitmap);
+                images.Add(bitmap);
             }
 
-            return lstImg;
+            return images;
         }
 
         #endregion

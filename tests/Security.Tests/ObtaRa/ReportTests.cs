@@ -151,7 +151,7 @@ namespace Security.Tests.ObtaRa
             data.Rows.Add("a1", "b1");
 
             // a mark of another table takes no column of this one
-            global::ObtaRa.Word.WordUtils.AddDataToTabel(doc, builder, "tab_Rows_R_1", data, new System.Collections.Generic.List<string> { "tab_Other_A", "tab_Rows_A", "tab_Rows_B" });
+            global::ObtaRa.Word.WordUtils.AddDataToTable(doc, builder, "tab_Rows_R_1", data, new System.Collections.Generic.List<string> { "tab_Other_A", "tab_Rows_A", "tab_Rows_B" });
             // C2 is read from before the merge marker M2
             global::ObtaRa.Word.WordUtils.AddSplitText(doc, builder, new System.Collections.Generic.List<string> { "pd_spt_C2_M2" }, "丙丁");
             // no size given: the picture keeps its own
