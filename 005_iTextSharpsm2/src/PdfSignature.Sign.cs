@@ -141,7 +141,7 @@ namespace iTextSharp.sm2
             }
 
 
-            byte[] rel = null;
+            byte[] signedPdf = null;
 
             // The caller's stream may already have been read; rewind it so PdfReader starts from
             // byte 0.
@@ -158,10 +158,10 @@ namespace iTextSharp.sm2
                     // The digest is handed back to the caller through the passed-in SignBaseData.
                     signInfo.OriginalHash = result.Hash;
 
-                    rel = outputStream.ToArray();
+                    signedPdf = outputStream.ToArray();
                 }
             }
-            return rel;
+            return signedPdf;
         }
 
         /// <summary>
@@ -202,8 +202,8 @@ namespace iTextSharp.sm2
             // permissions forbid changing annotations. Permissions < 1 means no restrictions are
             // recorded.
             bool certifyLimit = reader.GetCertificationLevel() == PdfSignatureAppearance.CERTIFIED_FORM_FILLING;
-            bool allowSin = (reader.Permissions < 1 || (reader.Permissions & PdfWriter.ALLOW_MODIFY_ANNOTATIONS) == PdfWriter.ALLOW_MODIFY_ANNOTATIONS);
-            if (certifyLimit || !allowSin)
+            bool allowSign = (reader.Permissions < 1 || (reader.Permissions & PdfWriter.ALLOW_MODIFY_ANNOTATIONS) == PdfWriter.ALLOW_MODIFY_ANNOTATIONS);
+            if (certifyLimit || !allowSign)
             {
                 throw new InvalidOperationException("文档已被签名方锁定，操作不被允许，无法进行签章或撤销操作。");
             }
@@ -251,7 +251,7 @@ namespace iTextSharp.sm2
                 pswd = System.Text.Encoding.ASCII.GetBytes(pdfPassword);
             }
 
-            byte[] rel = null;
+            byte[] signedPdf = null;
             if (pdfData.CanSeek)
             {
                 pdfData.Seek(0, SeekOrigin.Begin);
@@ -265,10 +265,10 @@ namespace iTextSharp.sm2
                     // All pages of a saddle seal share one signature, so the hash is recorded on
                     // the first entry only.
                     signInfos.First().OriginalHash = result.Hash;
-                    rel = outputStream.ToArray();
+                    signedPdf = outputStream.ToArray();
                 }
             }
-            return rel;
+            return signedPdf;
         }
 
         /// <summary>
@@ -336,7 +336,7 @@ namespace iTextSharp.sm2
             signature.Flags = PdfAnnotation.FLAGS_PRINT | PdfAnnotation.FLAGS_LOCKED;
             signature.Put(PdfName.V, stamper.Writer.PdfIndirectReference);
 
-            PdfAppearance tc = PdfAppearance.CreateAppearance(stamper.Writer, sealWidth, sealHeight);
+            PdfAppearance sealAppearance = PdfAppearance.CreateAppearance(stamper.Writer, sealWidth, sealHeight);
             iTextSharp.text.Image signSeal = null;
             int rotate = stamper.Reader.GetPageRotation(page); //度数
             rotate = Math.Abs(rotate);
@@ -366,8 +366,8 @@ namespace iTextSharp.sm2
                     }
                     break;
             }
-            tc.AddImage(signSeal, sealWidth, 0, 0, sealHeight, 0, 0);
-            signature.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, tc);
+            sealAppearance.AddImage(signSeal, sealWidth, 0, 0, sealHeight, 0, 0);
+            signature.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, sealAppearance);
 
             if (containSelf)
             {
@@ -533,8 +533,7 @@ namespace iTextSharp.sm2
                 // placeholder, and PreSignEnd fills it in later.
                 if (preSign)
                 {
-                    var hashResult = MakeSignature.PreSignBegin(appearance, es, chain, this.tsaClient, 0, signStandard, isGM ? null : signInfos.First().ESealSimpleData, isGM ? Convert.FromBase64String(signInfos.First().ESealData) : null);
-                    return hashResult;
+                    return MakeSignature.PreSignBegin(appearance, es, chain, this.tsaClient, 0, signStandard, isGM ? null : signInfos.First().ESealSimpleData, isGM ? Convert.FromBase64String(signInfos.First().ESealData) : null);
                 }
                 PreSignResult result = new PreSignResult();
                 if (isGM)

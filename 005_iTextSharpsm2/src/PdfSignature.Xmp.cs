@@ -54,7 +54,7 @@ namespace iTextSharp.sm2 {
             stamper.MoreInfo = moreInfo;
         }
 
-        #region 0 将图片加入PDF的指定位置,返回PDF的内存流。
+        #region 将图片加入PDF的指定位置,返回PDF的内存流。
         /// <summary>
         /// 将图片加入PDF的指定位置,返回PDF的内存流。(目前不支持以数字签名的形式加入，签名后再加图片将破坏数字签名文件。)
         /// </summary>
@@ -152,7 +152,7 @@ namespace iTextSharp.sm2 {
         }
         #endregion
 
-        #region 2 判断文档是否具有密码限制
+        #region 判断文档是否具有密码限制
         /// <summary>
         /// 判断文档是否具有密码限制
         /// </summary>
@@ -184,7 +184,7 @@ namespace iTextSharp.sm2 {
         }
         #endregion
 
-        #region 5 对pdf文档增加密码(暂无用)
+        #region 对pdf文档增加密码(暂无用)
         /// <summary>
         /// 对pdf文档增加密码
         /// </summary>
@@ -221,7 +221,7 @@ namespace iTextSharp.sm2 {
         }
         #endregion
 
-        #region 11 撤销合同pdf文档中指定人员的数字签名信息。
+        #region 撤销合同pdf文档中指定人员的数字签名信息。
         /// <summary>
         /// 撤销合同pdf文档中指定人员的数字签名信息。
         /// </summary>
@@ -257,13 +257,13 @@ namespace iTextSharp.sm2 {
                     throw new InvalidOperationException("无法撤销不存在的签名[" + signFieldName + "].");
                 }
                 //判断证书是否是该签署人
-                string signerEq = CertificateUtils.GetGetCertificateCN(CertificateUtils.GetCertificate(signer.RawData).IssuerName) + "|" + signer.Company;
+                string signerId = CertificateUtils.GetGetCertificateCN(CertificateUtils.GetCertificate(signer.RawData).IssuerName) + "|" + signer.Company;
                 List<Object> signCerts = new List<object>();
                 List<string> merged = new List<string>();
                 // Fields from the same saddle signing are collapsed, keeping signFieldName, so
                 // indexes line up one per signing.
-                List<string> signNamescp = MergeMineSignature(signNames, signFieldName, ref merged);
-                foreach (var p in signNamescp) { 
+                List<string> mergedSignNames = MergeMineSignature(signNames, signFieldName, ref merged);
+                foreach (var p in mergedSignNames) { 
                     var cert = acroFields.VerifySignature(p, true).SigningCertificate; 
                     if (cert == null) 
                         signCerts.Add(p); 
@@ -271,22 +271,22 @@ namespace iTextSharp.sm2 {
                         signCerts.Add(cert); 
                 }
                 
-                int removeLocation = signNamescp.IndexOf(signFieldName);
+                int removeLocation = mergedSignNames.IndexOf(signFieldName);
                 List<string> signers = signCerts.Select(c => {
-                    X509Certificate certx = c as X509Certificate;
-                    if (certx != null) {
-                        return CertificateInfo.GetIssuerFields(certx).GetField("CN") + "|" + CertificateInfo.GetSubjectFields(certx).GetField("CN");
+                    X509Certificate certificate = c as X509Certificate;
+                    if (certificate != null) {
+                        return CertificateInfo.GetIssuerFields(certificate).GetField("CN") + "|" + CertificateInfo.GetSubjectFields(certificate).GetField("CN");
                     } else {
                         return string.Format("{0}[无证书]", c);
                     }
                 }).ToList();
 
-                if (!signers[removeLocation].Equals(signerEq, StringComparison.OrdinalIgnoreCase)) {
+                if (!signers[removeLocation].Equals(signerId, StringComparison.OrdinalIgnoreCase)) {
                     throw new InvalidOperationException("撤销失败，无法撤销其他人的签署信息。");
                 }
                 // Only signings after the target by other people block removal; the signer's own
                 // later seals do not.
-                var signersLater = signers.Skip(removeLocation + 1).Where(c => !c.Equals(signerEq, StringComparison.OrdinalIgnoreCase));
+                var signersLater = signers.Skip(removeLocation + 1).Where(c => !c.Equals(signerId, StringComparison.OrdinalIgnoreCase));
                 //此处不考虑后面印章是本签署人的情况
                 if (signers.Count() > 0 && signersLater.Count() > 0) {
                     string signCN = signersLater.First().Split('|')[1];
@@ -324,8 +324,8 @@ namespace iTextSharp.sm2 {
                         long eofPos = reader.FirstEofPos(acroFields.GetRevisionFileLength(signFieldName));
                         if (eofPos < 1) {
                             foreach (string delName in signatureDel) {
-                                bool cleared = acroFields.ClearSignatureField(delName);
-                                bool removed = acroFields.RemoveField(delName);
+                                acroFields.ClearSignatureField(delName);
+                                acroFields.RemoveField(delName);
                             }
                             reader.AcroForm.Remove(PdfName.SIGFLAGS);
                             foreach (string blank in blanks) {
@@ -340,10 +340,10 @@ namespace iTextSharp.sm2 {
                             // leaves earlier content exactly as it was.
                             RandomAccessFileOrArray file = reader.SafeFile;
                             file.ReOpen();
-                            using (RASInputStream inps = new RASInputStream(new WindowRandomAccessSource(file.CreateSourceView(), 0, eofPos))) {
+                            using (RASInputStream revision = new RASInputStream(new WindowRandomAccessSource(file.CreateSourceView(), 0, eofPos))) {
                                 byte[] buffer = new byte[4096];
                                 int length = 0;
-                                while ((length = inps.Read(buffer, 0, 4096)) > 0) {
+                                while ((length = revision.Read(buffer, 0, 4096)) > 0) {
                                     outputStream.Write(buffer, 0, length);
                                 }
                             }

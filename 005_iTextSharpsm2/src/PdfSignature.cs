@@ -49,17 +49,14 @@ namespace iTextSharp.sm2
         /// </summary>
         public string GetPdfTempFilePath()
         {
-            string tmpFolder = System.IO.Path.GetTempPath();
-            string tmpFile = System.IO.Path.Combine(tmpFolder, GetRandomFileName("pdf"));
-            return tmpFile;
+            return System.IO.Path.Combine(System.IO.Path.GetTempPath(), GetRandomFileName("pdf"));
         }
         private static string GetRandomFileName(string extension)
         {
             // Null falls back to "tmp", and leading or trailing dots are trimmed so "pdf" and
             // ".pdf" both give a single dot.
             extension = (extension ?? "tmp").Trim(new char[] { '.' });
-            string tempFileName = Guid.NewGuid().ToString("N") + "." + extension;
-            return tempFileName;
+            return Guid.NewGuid().ToString("N") + "." + extension;
         }
 
         /// <summary>
@@ -189,11 +186,11 @@ namespace iTextSharp.sm2
                 }
                 using (FileStream fs = new FileStream(outPath, FileMode.Create, FileAccess.ReadWrite))
                 {
-                    using (Stream inps = acroFields.ExtractRevision(signatureName))
+                    using (Stream revision = acroFields.ExtractRevision(signatureName))
                     {
                         byte[] buffer = new byte[4096];
                         int length = 0;
-                        while ((length = inps.Read(buffer, 0, 4096)) > 0)
+                        while ((length = revision.Read(buffer, 0, 4096)) > 0)
                         {
                             fs.Write(buffer, 0, length);
                         }
@@ -223,11 +220,11 @@ namespace iTextSharp.sm2
                 }
                 using (FileStream fs = new FileStream(outPath, FileMode.Create, FileAccess.ReadWrite))
                 {
-                    using (Stream inps = reader.AcroFields.ExtractRevision(fileEofPos))
+                    using (Stream revision = reader.AcroFields.ExtractRevision(fileEofPos))
                     {
                         byte[] buffer = new byte[4096];
                         int length = 0;
-                        while ((length = inps.Read(buffer, 0, 4096)) > 0)
+                        while ((length = revision.Read(buffer, 0, 4096)) > 0)
                         {
                             fs.Write(buffer, 0, length);
                         }
@@ -252,19 +249,19 @@ namespace iTextSharp.sm2
             allSigns.AddRange(allSignNames);
             // Only this library's names are grouped; third-party signatures always stay in the
             // result.
-            var dic = (from p in allSigns where IsMineSign(p) group p by string.Join("_", p.Split('_'), 0, 2) into k
+            var signGroups = (from p in allSigns where IsMineSign(p) group p by string.Join("_", p.Split('_'), 0, 2) into k
                        select new { Key = k.Key, Value = k.ToList() }).ToDictionary(k => k.Key, v => v.Value.ToList());
             // In each group one name stays: mainSignName if it belongs to the group, otherwise the
             // alphabetically first. All other names are returned through merged.
-            List<string> stmpSubNames = (from k in dic
+            List<string> subNames = (from k in signGroups
                                          where k.Value.Count > 1
                                          from p in ((!string.IsNullOrWhiteSpace(mainSignName) && k.Value.Contains(mainSignName)) ? k.Value.Where(c => c != mainSignName) : k.Value.OrderBy(v => v).Skip(1))
                                          select p).ToList();
-            if (stmpSubNames.Count > 0)//清理部分杂余
+            if (subNames.Count > 0)//清理部分杂余
             {
-                int removeCount = allSigns.RemoveAll(cp => stmpSubNames.Contains(cp));
+                allSigns.RemoveAll(cp => subNames.Contains(cp));
             }
-            merged = stmpSubNames;
+            merged = subNames;
             return allSigns;
         }
 
@@ -372,7 +369,7 @@ namespace iTextSharp.sm2
             return new DateTime((long)ticks * 10000 + dateTicks2000);
         }
 
-        #region 0 验证pdf文档的签名
+        #region 验证pdf文档的签名
         /// <summary>
         /// 验证PDF文档签名结果
         /// </summary>
@@ -439,12 +436,12 @@ namespace iTextSharp.sm2
 
                 // Extra per-page fields of one saddle signing are skipped here and copied from
                 // their primary result after the loop.
-                var dic = (from p in signNames where IsMineSign(p) group p by string.Join("_", p.Split('_'), 0, 2) into k
+                var signGroups = (from p in signNames where IsMineSign(p) group p by string.Join("_", p.Split('_'), 0, 2) into k
                            select new { Key = k.Key, Value = k.ToList() }).ToDictionary(k => k.Key, v => v.Value.ToList());
-                List<string> stmpSubNames = (from k in dic where k.Value.Count > 1 from p in k.Value.OrderBy(v => v).Skip(1) select p).ToList();
-                if (stmpSubNames.Count > 0)//清理杂余
+                List<string> subNames = (from k in signGroups where k.Value.Count > 1 from p in k.Value.OrderBy(v => v).Skip(1) select p).ToList();
+                if (subNames.Count > 0)//清理杂余
                 {
-                    var removeCount = signNames.RemoveAll(cp => stmpSubNames.Contains(cp));
+                    signNames.RemoveAll(cp => subNames.Contains(cp));
                 }
 
                 Dictionary<string, string> info = new Dictionary<string, string>();
@@ -505,8 +502,7 @@ namespace iTextSharp.sm2
                         {
                             if (pkcs7.TimeStampToken != null)
                             {
-                                DateTime tsmpTime = pkcs7.TimeStampDate.ToLocalTime();
-                                data.SignTimeTimestamp = tsmpTime;
+                                data.SignTimeTimestamp = pkcs7.TimeStampDate.ToLocalTime();
 
                                 TimeStampToken token = pkcs7.TimeStampToken;
                                 data.TimestampIssuer = token.SignerID?.Issuer?.GetValueList(X509Name.CN)[0].ToString();
@@ -518,11 +514,11 @@ namespace iTextSharp.sm2
 
                                 // Finds the TSA certificate inside the token by issuer and serial
                                 // number. If the token has none, the timestamp is not validated.
-                                ICollection cc = token.GetCertificates("COLLECTION").GetMatches(certSelect);
-                                var ie = cc.GetEnumerator();
-                                if (ie.MoveNext())
+                                ICollection tsaCerts = token.GetCertificates("COLLECTION").GetMatches(certSelect);
+                                var tsaCertEnum = tsaCerts.GetEnumerator();
+                                if (tsaCertEnum.MoveNext())
                                 {
-                                    X509Certificate tsaCert = (X509Certificate)ie.Current;
+                                    X509Certificate tsaCert = (X509Certificate)tsaCertEnum.Current;
                                     data.TimestampCertificate = tsaCert.GetEncoded();
                                     data.TimestampUser = tsaCert.SubjectDN.GetValueList(X509Name.CN)[0].ToString();
 
@@ -584,8 +580,8 @@ namespace iTextSharp.sm2
                             // separately from the PDF signature.
                             if (pkcs7.IsGMSignature)
                             {
-                                var GMSign = Asn1Converter.FromAsn1ESSignature(pkcs7.GMSignatureData);
-                                ESealVerify.VerifyESeal(GMSign.toSign.eseal, GMSign.cert, GMSign.toSign.timeInfo);
+                                var gmSignature = Asn1Converter.FromAsn1ESSignature(pkcs7.GMSignatureData);
+                                ESealVerify.VerifyESeal(gmSignature.toSign.eseal, gmSignature.cert, gmSignature.toSign.timeInfo);
                             }
                         }
                         // "3" stays only when verification is off. Any exception below sets "2"
@@ -652,16 +648,16 @@ namespace iTextSharp.sm2
                     }
                     else
                     {
-                        PdfNumber pn = acroFields.GetFieldItem(name).GetWidget(0)?.Get(PdfName.F) as PdfNumber;
+                        PdfNumber flags = acroFields.GetFieldItem(name).GetWidget(0)?.Get(PdfName.F) as PdfNumber;
                         // Hidden, NoView or Invisible annotation flags mark the seal as not shown,
                         // even with a real rectangle.
-                        bool accept = pn == null ? false : ((((pn.IntValue & PdfAnnotation.FLAGS_HIDDEN) == PdfAnnotation.FLAGS_HIDDEN) || ((pn.IntValue & PdfAnnotation.FLAGS_NOVIEW) == PdfAnnotation.FLAGS_NOVIEW)) || ((pn.IntValue & PdfAnnotation.FLAGS_INVISIBLE) == PdfAnnotation.FLAGS_INVISIBLE));
-                        if (!accept)
+                        bool hidden = flags == null ? false : ((((flags.IntValue & PdfAnnotation.FLAGS_HIDDEN) == PdfAnnotation.FLAGS_HIDDEN) || ((flags.IntValue & PdfAnnotation.FLAGS_NOVIEW) == PdfAnnotation.FLAGS_NOVIEW)) || ((flags.IntValue & PdfAnnotation.FLAGS_INVISIBLE) == PdfAnnotation.FLAGS_INVISIBLE));
+                        if (!hidden)
                         {
-                            pn = acroFields.GetFieldItem(name).GetWidget(0)?.Get(PdfName.FF) as PdfNumber;
-                            accept = pn == null ? false : ((pn.IntValue & PdfAnnotation.FLAGS_HIDDEN) == PdfAnnotation.FLAGS_HIDDEN);
+                            flags = acroFields.GetFieldItem(name).GetWidget(0)?.Get(PdfName.FF) as PdfNumber;
+                            hidden = flags == null ? false : ((flags.IntValue & PdfAnnotation.FLAGS_HIDDEN) == PdfAnnotation.FLAGS_HIDDEN);
                         }
-                        data.SignatureVisible = !accept;
+                        data.SignatureVisible = !hidden;
                     }
                     data.RevisionFileLength = acroFields.GetToNextRevisionFileLength(name);
                     list.Add(data);
@@ -673,15 +669,15 @@ namespace iTextSharp.sm2
                     #endregion
                 }
 
-                foreach (string subname in stmpSubNames)
+                foreach (string subname in subNames)
                 {
                     string sourceName = string.Join("_", subname.Split('_'), 0, 2);
                     // Copies the verification result of the saddle signing's kept field and only
                     // swaps its page and position.
                     var first = list.FirstOrDefault(p => p.SignatureName.StartsWith(sourceName));
                     if (first == null) continue;
-                    var newp = first.Clone();
-                    newp.SignatureName = subname;
+                    var subData = first.Clone();
+                    subData.SignatureName = subname;
 
                     var fieldPos = acroFields.GetFieldPosition(subname);
                     int page = fieldPos?.page ?? 0;
@@ -690,11 +686,11 @@ namespace iTextSharp.sm2
                     if (rect == null) rect = new iTextSharp.text.Rectangle(0f, 0f, 0f, 0f);
                     RectangleF fileRect = new RectangleF(rect.Left, rect.Bottom, rect.Width, rect.Height);
 
-                    newp.PageIndex = page - 1;
-                    newp.SignBlockPosition = fileRect;
-                    newp.SignatureVisible = !fileRect.IsEmpty;
+                    subData.PageIndex = page - 1;
+                    subData.SignBlockPosition = fileRect;
+                    subData.SignatureVisible = !fileRect.IsEmpty;
 
-                    list.Add(newp);
+                    list.Add(subData);
                 }
             }
             finally
@@ -728,8 +724,8 @@ namespace iTextSharp.sm2
             String url = CertificateUtil.GetCRLURL(signCert);
 
             OcspVerifier ocspVerifierOfIssuer = new OcspVerifier(null, ocspList);
-            List<VerificationOK> Verification_OKList = ocspVerifierOfIssuer.Verify(signCert, issuerCert, date);
-            if (Verification_OKList.Count == 0)
+            List<VerificationOK> verifications = ocspVerifierOfIssuer.Verify(signCert, issuerCert, date);
+            if (verifications.Count == 0)
             {
                 List<X509Crl> crls = new List<X509Crl>();
                 if (pkcs7.CRLs != null)
@@ -740,14 +736,14 @@ namespace iTextSharp.sm2
                 if (crls.Count > 0)
                 {
                     CrlVerifier crlVerifier = new CrlVerifier(null, crls);
-                    Verification_OKList.AddRange(crlVerifier.Verify(signCert, issuerCert, date));
+                    verifications.AddRange(crlVerifier.Verify(signCert, issuerCert, date));
                 }
             }
-            if (Verification_OKList.Count == 0)
+            if (verifications.Count == 0)
                 return false;
-            foreach (VerificationOK verification_OK in Verification_OKList)
-                Console.WriteLine(verification_OK);
-            return Verification_OKList.Count > 0;
+            foreach (VerificationOK verification in verifications)
+                Console.WriteLine(verification);
+            return verifications.Count > 0;
         }
 
         /// <summary>
@@ -760,11 +756,11 @@ namespace iTextSharp.sm2
             // Expects raw Base64 DER of a PKCS#7 certificate bundle; invalid Base64 throws
             // FormatException.
             Org.BouncyCastle.Cms.CmsSignedData chain = new Org.BouncyCastle.Cms.CmsSignedData(new MemoryStream(Convert.FromBase64String(p7bData)));
-            Org.BouncyCastle.X509.Store.IX509Store xs = chain.GetCertificates("Collection");
-            ICollection cs = xs.GetMatches(new Org.BouncyCastle.X509.Store.X509CertStoreSelector());
-            X509Certificate[] cSet = new X509Certificate[cs.Count];
-            cs.CopyTo(cSet, 0);
-            return cSet;
+            Org.BouncyCastle.X509.Store.IX509Store store = chain.GetCertificates("Collection");
+            ICollection certs = store.GetMatches(new Org.BouncyCastle.X509.Store.X509CertStoreSelector());
+            X509Certificate[] certArray = new X509Certificate[certs.Count];
+            certs.CopyTo(certArray, 0);
+            return certArray;
         }
 
         /// <summary>
