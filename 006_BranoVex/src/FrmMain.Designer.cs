@@ -34,7 +34,7 @@ namespace BranoVex
             this.labTitle = new System.Windows.Forms.Label();
             this.pictureBox1 = new System.Windows.Forms.PictureBox();
             this.labTips = new System.Windows.Forms.Label();
-            this.webConentShow = new System.Windows.Forms.WebBrowser();
+            this.webContentShow = new System.Windows.Forms.WebBrowser();
             this.toolTip1 = new System.Windows.Forms.ToolTip(this.components);
             this.wProBarDown = new BranoVex.WProgressBar();
             this.wimgBtnMin = new WImageButton();
@@ -93,21 +93,21 @@ namespace BranoVex
             this.labTips.TabIndex = 2;
             this.labTips.Text = "正在获取更新信息，请稍候...";
             // 
-            // webConentShow
+            // webContentShow
             // 
-            this.webConentShow.AllowWebBrowserDrop = false;
-            this.webConentShow.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
+            this.webContentShow.AllowWebBrowserDrop = false;
+            this.webContentShow.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom)
             | System.Windows.Forms.AnchorStyles.Left)
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.webConentShow.IsWebBrowserContextMenuEnabled = false;
-            this.webConentShow.Location = new System.Drawing.Point(10, 42);
-            this.webConentShow.MinimumSize = new System.Drawing.Size(20, 20);
-            this.webConentShow.Name = "webConentShow";
-            this.webConentShow.Size = new System.Drawing.Size(375, 48);
-            this.webConentShow.TabIndex = 4;
-            this.webConentShow.WebBrowserShortcutsEnabled = false;
-            this.webConentShow.Navigating += new System.Windows.Forms.WebBrowserNavigatingEventHandler(this.webConentShow_Navigating);
-            this.webConentShow.NewWindow += new System.ComponentModel.CancelEventHandler(this.webConentShow_NewWindow);
+            this.webContentShow.IsWebBrowserContextMenuEnabled = false;
+            this.webContentShow.Location = new System.Drawing.Point(10, 42);
+            this.webContentShow.MinimumSize = new System.Drawing.Size(20, 20);
+            this.webContentShow.Name = "webContentShow";
+            this.webContentShow.Size = new System.Drawing.Size(375, 48);
+            this.webContentShow.TabIndex = 4;
+            this.webContentShow.WebBrowserShortcutsEnabled = false;
+            this.webContentShow.Navigating += new System.Windows.Forms.WebBrowserNavigatingEventHandler(this.webContentShow_Navigating);
+            this.webContentShow.NewWindow += new System.ComponentModel.CancelEventHandler(this.webContentShow_NewWindow);
             // 
             // wProBarDown
             // 
@@ -176,7 +176,7 @@ namespace BranoVex
             this.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
             this.ClientSize = new System.Drawing.Size(395, 175);
             this.ControlBox = false;
-            this.Controls.Add(this.webConentShow);
+            this.Controls.Add(this.webContentShow);
             this.Controls.Add(this.labTips);
             this.Controls.Add(this.wProBarDown);
             this.Controls.Add(this.panelTitle);
@@ -207,7 +207,7 @@ namespace BranoVex
         private System.Windows.Forms.Label labTips;
         private WImageButton wimgBtnMin;
         private WImageButton wimgBtnComplete;
-        private System.Windows.Forms.WebBrowser webConentShow;
+        private System.Windows.Forms.WebBrowser webContentShow;
         private System.Windows.Forms.ToolTip toolTip1;
     }
 }

@@ -25,7 +25,7 @@ namespace BranoVex
         private Color borderColor = Color.FromArgb(107, 157, 228);
         private AppUpdateConfig config;
 
-        private const int VM_NCLBUTTONDOWN = 0xA1;
+        private const int WM_NCLBUTTONDOWN = 0xA1;
         private const int HTCAPTION = 2;
         [System.Runtime.InteropServices.DllImport("user32.dll")]
 
@@ -59,7 +59,7 @@ namespace BranoVex
             wimgBtnMin.BackImageDown = GetButtonBackImage(wimgBtnMin.Width, wimgBtnMin.Height, Color.White, 100);
 
             wimgBtnComplete.Visible = false;
-            webConentShow.Visible = false;
+            webContentShow.Visible = false;
             // With no config only the warning is shown here. OnCheckUpdate, queued below, then
             // exits the application.
             if (config == null)
@@ -89,7 +89,7 @@ namespace BranoVex
             // lets Windows drag it. The same handler is wired to the title label and the icon.
             ReleaseCapture(); //把鼠标（控制权？）释放
 
-            SendMessage(Handle, VM_NCLBUTTONDOWN, HTCAPTION, 0);// 发送标题栏的鼠标左键按下的消息 
+            SendMessage(Handle, WM_NCLBUTTONDOWN, HTCAPTION, 0);// 发送标题栏的鼠标左键按下的消息 
         }
 
         private void FrmMain_Paint(object sender, PaintEventArgs e)
@@ -130,10 +130,10 @@ namespace BranoVex
                 }
                 // This check and its message box also run when AutoUpdate is true.
                 string[] runProcess = config.MainApplicationName.Split(new string[] { "," }, StringSplitOptions.RemoveEmptyEntries);
-                List<string> containPross = FileHelper.CheckProcess(AutoUpdate, runProcess.Select(c => c + " " + config.ApplicationText).ToArray());
-                if (containPross.Count > 0)
+                List<string> runningProcesses = FileHelper.CheckProcess(AutoUpdate, runProcess.Select(c => c + " " + config.ApplicationText).ToArray());
+                if (runningProcesses.Count > 0)
                 {
-                    MessageBox.Show(string.Format("请先关闭以下程序，再应用更新。\r\n{0}", string.Join("\r\n", containPross.ToArray())), "更新系统", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show(string.Format("请先关闭以下程序，再应用更新。\r\n{0}", string.Join("\r\n", runningProcesses.ToArray())), "更新系统", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
 
@@ -195,13 +195,13 @@ namespace BranoVex
             wimgBtnComplete.Location = new Point((this.Width - wimgBtnComplete.Width) / 2, wimgBtnComplete.Location.Y);
         }
 
-        private void webConentShow_NewWindow(object sender, System.ComponentModel.CancelEventArgs e)
+        private void webContentShow_NewWindow(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Pop-up windows are cancelled. The link in StatusText is opened in the external
             // browser instead.
             e.Cancel = true;
-            WebBrowser webTemp = (WebBrowser)sender;
-            openUrl(webTemp.StatusText);
+            WebBrowser browser = (WebBrowser)sender;
+            openUrl(browser.StatusText);
         }
 
         private void openUrl(string url)
@@ -229,7 +229,7 @@ namespace BranoVex
             }
         }
 
-        private void webConentShow_Navigating(object sender, WebBrowserNavigatingEventArgs e)
+        private void webContentShow_Navigating(object sender, WebBrowserNavigatingEventArgs e)
         {
             // Every navigation except about:blank is cancelled. Only http and www targets are
             // opened externally, and all others are dropped.
@@ -310,22 +310,22 @@ namespace BranoVex
             try
             {
                 ShowTips("已获取到更新信息，正在检测环境，请稍候...");
-                string inst = string.Format("当前版本:{0}，最新版本:{1}。", this.config.Version, commandResult.Version.VersionCode);
+                string versionInfo = string.Format("当前版本:{0}，最新版本:{1}。", this.config.Version, commandResult.Version.VersionCode);
                 MethodInvoker invoker = () =>  //在主线程中操作，不影响线程UI操作刷新
                 {
-                    ShowUpdateConent(commandResult.Version.VersionNoteUrl, inst);
+                    ShowUpdateContent(commandResult.Version.VersionNoteUrl, versionInfo);
                     // Enlarges the form to show the notes and centres it on the primary working
                     // area. For example, a working width of 1920 and a form width of 650 give x =
                     // 635.
                     this.Size = new Size(650, 450);
-                    webConentShow.Visible = true;
+                    webContentShow.Visible = true;
                     wProBarDown.Value = 0;
 
                     //获取可用工作区域,至起始位置(左，上)
-                    int WorkingAreaWidth = Screen.PrimaryScreen.WorkingArea.Width;
+                    int workingAreaWidth = Screen.PrimaryScreen.WorkingArea.Width;
                     int workingAreaHeight = Screen.PrimaryScreen.WorkingArea.Height;
 
-                    Location = new Point((WorkingAreaWidth - Width) / 2, (workingAreaHeight - Height) / 2);
+                    Location = new Point((workingAreaWidth - Width) / 2, (workingAreaHeight - Height) / 2);
                 };
                 this.Invoke(invoker);
 
@@ -334,12 +334,12 @@ namespace BranoVex
                 // the updater. ShowBox blocks this worker thread until the user answers.
                 while (true)
                 {
-                    List<string> containPross = FileHelper.CheckProcess(AutoUpdate, this.commandResult.Version.ClashProcess.Split(','));
-                    if (containPross.Count <= 0)
+                    List<string> runningProcesses = FileHelper.CheckProcess(AutoUpdate, this.commandResult.Version.ClashProcess.Split(','));
+                    if (runningProcesses.Count <= 0)
                     {
                         break;
                     }
-                    string msg = string.Format("您需要关闭以下程序，才能开始更新。\r\n{0}\r\n\r\n是否已经全部关闭？", string.Join("\r\n", containPross.ToArray()));
+                    string msg = string.Format("您需要关闭以下程序，才能开始更新。\r\n{0}\r\n\r\n是否已经全部关闭？", string.Join("\r\n", runningProcesses.ToArray()));
                     DialogResult dr = ShowBox(msg, MessageBoxIcon.Question, MessageBoxButtons.YesNo);
                     if (dr == DialogResult.Yes)
                     {
@@ -447,9 +447,9 @@ namespace BranoVex
         /// <summary>
         /// 显示更新内容
         /// </summary>
-        private void ShowUpdateConent(string htmlBase64, string instead)
+        private void ShowUpdateContent(string htmlBase64, string instead)
         {
-            string conent = "";
+            string content = "";
             // Only the first four characters are lower-cased and tested. A value of length four or
             // less, even "http", falls through to the Base64 and plain-text branches.
             string startStr = !string.IsNullOrEmpty(htmlBase64) && (htmlBase64.Length > 4) ? htmlBase64.Substring(0, 4).ToLower() : "";
@@ -458,13 +458,13 @@ namespace BranoVex
                 if (startStr.StartsWith("http") || startStr.StartsWith("www"))
                 {
 
-                    conent = HttpHelper.HttpGet(htmlBase64);
+                    content = HttpHelper.HttpGet(htmlBase64);
                 }
                 else if (IsBase64(htmlBase64))
                 {
                     // Any text that Convert accepts is decoded as UTF-8 HTML. Plain notes that
                     // happen to be valid Base64, such as "abcd", are decoded as well.
-                    conent = Encoding.UTF8.GetString(Convert.FromBase64String(htmlBase64));
+                    content = Encoding.UTF8.GetString(Convert.FromBase64String(htmlBase64));
                 }
                 else
                 {
@@ -477,7 +477,7 @@ namespace BranoVex
                     sb.Append(htmlBase64);
                     sb.Append("</li>");
                     sb.Append("</ul></body></html>");
-                    conent = sb.ToString();
+                    content = sb.ToString();
                 }
             }
             catch
@@ -488,20 +488,20 @@ namespace BranoVex
                 sb.Append(instead);
                 sb.Append("</li>");
                 sb.Append("</ul></body></html>");
-                conent = sb.ToString();
+                content = sb.ToString();
             }
             // Document is only usable once a page has loaded, so a blank page is loaded first and
             // messages are pumped until it is ready. The Navigating handler lets about:blank
             // through for exactly this reason. Under Mono without a browser engine the control
             // stays Uninitialized and never gets a document: the notes are skipped then.
-            webConentShow.Navigate("about:blank");
-            bool noEngine = Type.GetType("Mono.Runtime") != null && webConentShow.ReadyState == WebBrowserReadyState.Uninitialized;
-            while (!noEngine && webConentShow.ReadyState != WebBrowserReadyState.Complete)
+            webContentShow.Navigate("about:blank");
+            bool noEngine = Type.GetType("Mono.Runtime") != null && webContentShow.ReadyState == WebBrowserReadyState.Uninitialized;
+            while (!noEngine && webContentShow.ReadyState != WebBrowserReadyState.Complete)
             {
                 Application.DoEvents();
             }
-            webConentShow.Document?.Write(conent);
-            webConentShow.Refresh();
+            webContentShow.Document?.Write(content);
+            webContentShow.Refresh();
         }
         /// <summary>
         /// 应用本次更新
@@ -567,15 +567,15 @@ namespace BranoVex
         /// <summary>
         /// True for any non-empty string that Convert.FromBase64String accepts.
         /// </summary>
-        private bool IsBase64(string conent)
+        private bool IsBase64(string content)
         {
-            if (string.IsNullOrEmpty(conent))
+            if (string.IsNullOrEmpty(content))
             {
                 return false;
             }
             try
             {
-                Convert.FromBase64String(conent);
+                Convert.FromBase64String(content);
                 return true;
             }
             catch { }

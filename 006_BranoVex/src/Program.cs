@@ -72,8 +72,7 @@ namespace BranoVex
 
         private static void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs e)
         {
-            Exception ar = e.Exception;
-            MessageBox.Show("更新程序出现异常,异常信息如下     \r\n\r\n" + ar.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show("更新程序出现异常,异常信息如下     \r\n\r\n" + e.Exception.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
             Environment.Exit(0);
         }
     }
