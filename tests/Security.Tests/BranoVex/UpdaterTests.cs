@@ -15,8 +15,8 @@ namespace Security.Tests.BranoVex
     [Collection("program folder")]
     public class UpdaterTests
     {
-        /// <summary>BranoVex's build output (tests/Security.Tests/bin/CONFIG/net48 → 006_BranoVex/bin/CONFIG/net48).</summary>
-        static readonly string UpdaterBuild = Path.GetFullPath(Path.Combine(UpdateEnvironment.BaseDir, "..", "..", "..", "..", "..", "006_BranoVex", "bin",
+        /// <summary>BranoVex's build output (tests/Security.Tests/bin/CONFIG/net48 → BranoVex/bin/CONFIG/net48).</summary>
+        static readonly string UpdaterBuild = Path.GetFullPath(Path.Combine(UpdateEnvironment.BaseDir, "..", "..", "..", "..", "..", "BranoVex", "bin",
             new DirectoryInfo(UpdateEnvironment.BaseDir).Parent.Name, "net48"));
 
         static readonly Assembly Updater = Assembly.LoadFrom(Path.Combine(UpdaterBuild, "BranoVex.exe"));
