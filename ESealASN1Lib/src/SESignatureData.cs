@@ -36,8 +36,8 @@ namespace ESealASN1Lib
                 // dropped.
                 using (Asn1InputStream stream = new Asn1InputStream(this.toSignData))
                 {
-                    Asn1Object p7_object = stream.ReadObject();
-                    vector.Add(p7_object);
+                    Asn1Object toSignObject = stream.ReadObject();
+                    vector.Add(toSignObject);
                 }
                 // The order toSign, cert, algorithm must stay fixed, since reordering changes the
                 // DER bytes.
