@@ -8,6 +8,9 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.X509;
 
+// Under Mono a parallel run now and then failed to load a method ("Method has zero rva"), so test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Security.Tests
 {
     /// <summary>Keys and certificates made for the tests.</summary>
